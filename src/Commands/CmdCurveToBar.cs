@@ -55,7 +55,7 @@ namespace RhinoRebar.Commands
 
             // Free bars default to the centreline: the selected curve is the centreline of the bar
             // (e.g. the wall/beam edge), not the edge of the rebar itself.
-            meta.PlacementSide = (int)PlacementMode.AlongCenterline;
+            meta.PlacementSide = (int)PlacementMode.AlongLine;
 
             // Disposed at the end of this method, so the OnApplied hook set below lives only as
             // long as this command.
@@ -110,9 +110,9 @@ namespace RhinoRebar.Commands
                 meta.EndLengthOffset = optEnd.CurrentValue;
 
                 int idx = getSidePoint.OptionIndex();
-                if (idx == optAlong) meta.PlacementSide = (int)PlacementMode.AlongCenterline;
-                else if (idx == optLeft) meta.PlacementSide = (int)PlacementMode.LeftSide;
-                else if (idx == optRight) meta.PlacementSide = (int)PlacementMode.RightSide;
+                if (idx == optAlong) meta.PlacementSide = (int)PlacementMode.AlongLine;
+                else if (idx == optLeft) meta.PlacementSide = (int)PlacementMode.LeftOrInside;
+                else if (idx == optRight) meta.PlacementSide = (int)PlacementMode.RightOrOutside;
             }
 
             // Enter (Nothing) accepts the placement like a click; anything else, such as Escape,

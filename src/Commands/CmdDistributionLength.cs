@@ -49,7 +49,7 @@ namespace RhinoRebar.Commands
 
             // Recorded in history so the new quantity can be undone, then every object of the
             // group is selected to show the result.
-            RebarUpdater.UpdateRebarObject(doc, meta, recordHistory: true);
+            RebarUpdater.UpdateRebarObject(doc, meta, recordUndo: true);
             doc.Objects.UnselectAll();
             foreach (RhinoObject obj in RebarUpdater.FindObjectsByRebarGroupId(doc, meta.RebarGroupId))
                 doc.Objects.Select(obj.Id);

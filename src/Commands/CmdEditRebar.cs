@@ -40,7 +40,7 @@ namespace RhinoRebar.Commands
                 if (_hostCurve == null) return;
 
                 RebarShapeResult preview;
-                if (_shapeType == RebarShapeType.ClosedStirrup)
+                if (_shapeType == RebarShapeType.Stirrup)
                 {
                     int cornerIndex = RebarFactory.FindClosestCornerIndex(_hostCurve, e.CurrentPoint);
                     preview = RebarFactory.CreateClosedStirrup(_hostCurve, _meta.Cover, _meta.Diameter, cornerIndex, _tolerance, _meta.GetHookTypeEnum(), _mmToModel);
@@ -148,7 +148,7 @@ namespace RhinoRebar.Commands
             // Three paths: stirrups and hoops, longitudinal bars, and all other bars; each only
             // edits meta, and one update at the end rebakes.
             RebarShapeType shapeType = meta.GetShapeTypeEnum();
-            if (shapeType == RebarShapeType.ClosedStirrup || shapeType == RebarShapeType.CircularStirrup)
+            if (shapeType == RebarShapeType.Stirrup || shapeType == RebarShapeType.CircularStirrup)
             {
                 // An empty host id skips the lookup; a null host still allows options but ignores
                 // point picks.
@@ -158,7 +158,7 @@ namespace RhinoRebar.Commands
                 double mmToModel = RebarUnits.MmToModel(doc);
 
                 var getHook = new GetEditStirrupPoint(hostCurve, meta, shapeType, tolerance, mmToModel);
-                getHook.SetCommandPrompt(shapeType == RebarShapeType.ClosedStirrup
+                getHook.SetCommandPrompt(shapeType == RebarShapeType.Stirrup
                     ? $"Click near corner to move stirrup hooks (or choose Hooks / RePickHost / DistributionLength)"
                     : $"Click near corner to move stirrup hooks (or choose RePickHost / DistributionLength)");
                 getHook.AcceptNothing(true);
@@ -167,7 +167,7 @@ namespace RhinoRebar.Commands
                 int optCycle = getHook.AddOption("CycleCorner");
                 // -1 marks an option that was not added, so it never matches an OptionIndex.
                 int optDistribution = !meta.IsLinked ? getHook.AddOption("DistributionLength") : -1;
-                int optHooks = shapeType == RebarShapeType.ClosedStirrup
+                int optHooks = shapeType == RebarShapeType.Stirrup
                     ? getHook.AddOptionList("Hooks", StirrupHookNames.Options, meta.HookType)
                     : -1;
 
@@ -194,7 +194,7 @@ namespace RhinoRebar.Commands
 
                         if (getHook.OptionIndex() == optCycle)
                         {
-                            if (shapeType == RebarShapeType.ClosedStirrup)
+                            if (shapeType == RebarShapeType.Stirrup)
                             {
                                 // Wraps to corner 0 after the last; Max(1, ...) keeps the modulo
                                 // off zero when the host is missing or has no corners.
@@ -232,7 +232,7 @@ namespace RhinoRebar.Commands
 
                             // The shape follows the boundary kind: a converted edit becomes a plain
                             // rectangular (or round) stirrup.
-                            RebarShapeType repickShape = repickCircle ? RebarShapeType.CircularStirrup : RebarShapeType.ClosedStirrup;
+                            RebarShapeType repickShape = repickCircle ? RebarShapeType.CircularStirrup : RebarShapeType.Stirrup;
                             if (repickShape != shapeType)
                             {
                                 meta.ShapeType = repickShape.ToString();
@@ -289,7 +289,7 @@ namespace RhinoRebar.Commands
                     if (getShift.OptionIndex() == optFlip)
                     {
                         // Any side other than left, including centreline, flips to left.
-                        meta.PlacementSide = meta.PlacementSide == (int)PlacementMode.LeftSide ? (int)PlacementMode.RightSide : (int)PlacementMode.LeftSide;
+                        meta.PlacementSide = meta.PlacementSide == (int)PlacementMode.LeftOrInside ? (int)PlacementMode.RightOrOutside : (int)PlacementMode.LeftOrInside;
                     }
                     else if (getShift.OptionIndex() == optRePick
                         && RhinoGet.GetPoint("Pick new start point (Pt1)", false, out Point3d p1) == Result.Success
@@ -347,7 +347,7 @@ namespace RhinoRebar.Commands
                         meta.EndLengthOffset = optEnd.CurrentValue;
                         // Recorded in history per change, so each length edit can be undone on its
                         // own.
-                        if (RebarUpdater.UpdateRebarObject(doc, meta, recordHistory: true))
+                        if (RebarUpdater.UpdateRebarObject(doc, meta, recordUndo: true))
                         {
                             updated = true;
                             doc.Views.Redraw();
@@ -367,18 +367,18 @@ namespace RhinoRebar.Commands
                         if (dr != Result.Success) return dr;
                     }
                     else if (idx == optLeft)
-                        meta.PlacementSide = (int)PlacementMode.LeftSide;
+                        meta.PlacementSide = (int)PlacementMode.LeftOrInside;
                     else if (idx == optAlong)
-                        meta.PlacementSide = (int)PlacementMode.AlongCenterline;
+                        meta.PlacementSide = (int)PlacementMode.AlongLine;
                     else if (idx == optRight)
-                        meta.PlacementSide = (int)PlacementMode.RightSide;
+                        meta.PlacementSide = (int)PlacementMode.RightOrOutside;
                     break;
                 }
             }
 
             // Rebakes after every path, including Enter with no change, which rebuilds the bar as
             // it is.
-            RebarUpdater.UpdateRebarObject(doc, meta, recordHistory: true);
+            RebarUpdater.UpdateRebarObject(doc, meta, recordUndo: true);
 
             return Result.Success;
         }

@@ -58,7 +58,7 @@ namespace RhinoRebar.Commands
 
             double mm = RebarUnits.MmToModel(doc);
             RebarMetadata? stirrupMetadata = null;
-            RebarShapeType stirrupType = circular ? RebarShapeType.Circular : RebarShapeType.ClosedStirrup;
+            RebarShapeType stirrupType = circular ? RebarShapeType.CircularStirrup : RebarShapeType.Stirrup;
             stirrupMetadata = RhinoRebarPlugin.Instance.CreateMetadataFromDefaults(doc, stirrupType);
             stirrupMetadata.HostCurveId = objRef.ObjectId;
             // The using disposes the defaults sync on every return path of the command.

@@ -872,6 +872,25 @@ namespace RhinoRebar.Core
         }
 
         /// <summary>
+        /// Removes every RhinoRebar data entry from an object's geometry and attributes and writes
+        /// the object back, so it is a plain object from then on.
+        /// </summary>
+        private static void StripRebarData(RhinoDoc doc, Guid objectId)
+        {
+            var obj = doc.Objects.FindId(objectId);
+            if (obj?.Geometry == null) return;
+            var geom = obj.Geometry.Duplicate();
+            var attr = obj.Attributes.Duplicate();
+            foreach (string key in RebarDataKeys)
+            {
+                geom.UserDictionary.Remove(key);
+                attr.UserDictionary.Remove(key);
+            }
+            doc.Objects.Replace(objectId, geom, true);
+            doc.Objects.ModifyAttributes(objectId, attr, true);
+        }
+
+        /// <summary>
         /// Guards bar geometry against direct edits: a translated free bar
         /// moves its host line along and is rebuilt from its moved base
         /// curve; any other change is undone and the user is told where to
@@ -993,7 +1012,7 @@ namespace RhinoRebar.Core
             // Only these three shapes are guarded; edits to other shapes are never reverted by
             // this code.
             return shape == RebarShapeType.FreeBar
-                || shape == RebarShapeType.PlainBar
+                || shape == RebarShapeType.Stirrup
                 || shape == RebarShapeType.CircularStirrup;
         }
 

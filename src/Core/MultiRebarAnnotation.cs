@@ -561,7 +561,7 @@ namespace RhinoRebar.Core
             // At least two parts are needed to see a disagreement; a single-part chain never takes
             // its offset from here.
             if (offsets.Count >= 2 && offsets.Max() - offsets.Min() > tol
-                && dims[0].Get3dPoints(out _, out _, out var pt, out _, out _, out _))
+                && dims[0].dim.Get3dPoints(out _, out _, out var pt, out _, out _, out _))
             {
                 updated.Offset = layout.OffsetOf(pt);
                 changed = true;

@@ -126,7 +126,7 @@ namespace RhinoRebar.Core
 
                 Curve centerLine = inputCurve;
 
-                if (placementSide != PlacementMode.Center)
+                if (placementSide != PlacementMode.AlongLine)
                 {
                     var plane = RebarGeometry.CurvePlane(inputCurve, drawingPlane, tolerance);
                     // LeftOrInside offsets in the positive direction of the curve plane and any

@@ -23,7 +23,7 @@ namespace RhinoRebar.Core
             double radius = diameter / 2.0;
             Vector3d dir = line.Direction; dir.Unitize();
             Line barLine;
-            if (side == PlacementMode.CenterOnLine)
+            if (side == PlacementMode.AlongLine)
             {
                 // Centred bars are pulled in by a radius at each end so their outlines stay inside
                 // the line.
@@ -71,7 +71,7 @@ namespace RhinoRebar.Core
             Vector3d dir = line.Direction; dir.Unitize();
 
             Line shifted = new Line(line.From + dir * radius, line.To - dir * radius);
-            if (side != PlacementMode.CenterOnLine)
+            if (side != PlacementMode.AlongLine)
                 shifted.Transform(Transform.Translation(SideShift(dir, planeNormal, side, radius)));
             LineCurve shiftedCurve = new LineCurve(shifted);
 
@@ -117,7 +117,7 @@ namespace RhinoRebar.Core
             }
 
             Curve axis;
-            if (side == PlacementMode.CenterOnLine)
+            if (side == PlacementMode.AlongLine)
             {
                 axis = section.DuplicateCurve();
             }

@@ -1,16 +1,5 @@
 namespace PluginLicensing
 {
-    /// <summary>
-    /// Every state other than Valid means no usable licence.
-    /// </summary>
-    public enum LicenseStatus
-    {
-        Missing,
-        Valid,
-        Expired,
-        Invalid
-    }
-
     public static class LicenseTypes
     {
         /// <summary>

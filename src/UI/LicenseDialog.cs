@@ -215,7 +215,7 @@ namespace RhinoRebar.UI
 
             // With no purchase URL, a text note is shown instead of a button, so the button never
             // opens an empty address.
-            if (string.IsNullOrEmpty(LicenseManager.CommercialPurchaseUrl))
+            if (string.IsNullOrEmpty(LicenseConfig.CommercialLicenseUrl))
             {
                 layout.AddRow(new Label
                 {
@@ -226,7 +226,7 @@ namespace RhinoRebar.UI
             {
                 var buyButton = new Button { Text = "Buy a commercial license" };
                 // The URL is read again at click time, not captured when the dialog is built.
-                buyButton.Click += (s, e) => OpenWebsite(LicenseManager.CommercialPurchaseUrl);
+                buyButton.Click += (s, e) => OpenWebsite(LicenseConfig.CommercialLicenseUrl);
 
                 layout.BeginVertical(spacing: new Size(6, 6));
                 layout.AddRow(buyButton, null);

@@ -1,0 +1,47 @@
+using System.Diagnostics;
+
+namespace RhinoRebar.Tests;
+
+/// <summary>Runs the stand-in Rhino host on a script, with a fresh config folder, and returns what it printed.</summary>
+internal static class Host
+{
+    private static readonly string HostDll = FindHost();
+
+    private static string FindHost()
+    {
+#if DEBUG
+        const string configuration = "Debug";
+#else
+        const string configuration = "Release";
+#endif
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "stubs", "Rhino")))
+            dir = dir.Parent;
+        return Path.Combine(dir!.FullName, "stubs", "Rhino", "bin", configuration, "net10.0", "Rhino.dll");
+    }
+
+    public static string NewConfigFolder() => Directory.CreateTempSubdirectory("rhinorebar-test-").FullName;
+
+    public static string Run(string script, string configFolder = null, IDictionary<string, string> environment = null)
+    {
+        configFolder ??= NewConfigFolder();
+        var info = new ProcessStartInfo("dotnet", $"\"{HostDll}\"")
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            UseShellExecute = false,
+        };
+        info.Environment["XDG_CONFIG_HOME"] = configFolder;
+        foreach (var kv in environment ?? new Dictionary<string, string>())
+            info.Environment[kv.Key] = kv.Value;
+        using var process = Process.Start(info)!;
+        var stderr = process.StandardError.ReadToEndAsync();
+        process.StandardInput.Write(script);
+        process.StandardInput.Close();
+        string output = process.StandardOutput.ReadToEnd();
+        if (!process.WaitForExit(60_000)) { process.Kill(true); throw new TimeoutException(output); }
+        Assert.True(process.ExitCode == 0, output + stderr.Result);
+        return output + stderr.Result;
+    }
+}

@@ -26,7 +26,8 @@ namespace RhinoRebar.Analytics
         // The project token can only submit events, never read them back.
         // Events go to the EU host.
         public const string ProjectToken = "YOUR_POSTHOG_PROJECT_TOKEN";
-        public const string Host = "https://eu.i.posthog.com";
+        public static readonly string Host = System.Environment.GetEnvironmentVariable("RHINOREBAR_ANALYTICS_HOST") is { Length: > 0 } host
+            ? host : "https://eu.i.posthog.com";
 
         // Shown by the consent dialog. Kept next to the data itself for clarity.
         public static readonly string ConsentText =

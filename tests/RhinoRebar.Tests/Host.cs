@@ -7,6 +7,12 @@ internal static class Host
 {
     private static readonly string HostDll = FindHost();
 
+    public static string StubDll(string name)
+    {
+        string host = HostDll;
+        return host.Replace(Path.Combine("stubs", "Rhino"), Path.Combine("stubs", name)).Replace("Rhino.dll", name + ".dll");
+    }
+
     private static string FindHost()
     {
 #if DEBUG
@@ -22,7 +28,7 @@ internal static class Host
 
     public static string NewConfigFolder() => Directory.CreateTempSubdirectory("rhinorebar-test-").FullName;
 
-    public static string Run(string script, string configFolder = null, IDictionary<string, string> environment = null)
+    public static string Run(string script, string configFolder = null, IDictionary<string, string> environment = null, Func<bool> keepInputOpenUntil = null)
     {
         configFolder ??= NewConfigFolder();
         var info = new ProcessStartInfo("dotnet", $"\"{HostDll}\"")
@@ -38,6 +44,9 @@ internal static class Host
         using var process = Process.Start(info)!;
         var stderr = process.StandardError.ReadToEndAsync();
         process.StandardInput.Write(script);
+        process.StandardInput.Flush();
+        // Analytics are sent in the background: the host is kept running until they have arrived.
+        for (int i = 0; keepInputOpenUntil != null && !keepInputOpenUntil() && i < 200; i++) Thread.Sleep(50);
         process.StandardInput.Close();
         string output = process.StandardOutput.ReadToEnd();
         if (!process.WaitForExit(60_000)) { process.Kill(true); throw new TimeoutException(output); }

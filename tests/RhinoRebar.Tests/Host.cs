@@ -7,6 +7,32 @@ internal static class Host
 {
     private static readonly string HostDll = FindHost();
 
+    /// <summary>The objects that _List printed: the object's own line and its data lines, by object number.</summary>
+    public static Dictionary<int, Listed> Objects(string output)
+    {
+        var result = new Dictionary<int, Listed>();
+        Listed current = null;
+        foreach (string line in output.Split('\n').Select(l => l.TrimEnd('\r')).SkipWhile(l => l != "Command: _List").Skip(1))
+        {
+            if (line.StartsWith("#") && line.Contains(" layer="))
+                result[int.Parse(line[1..line.IndexOf(' ')])] = current = new Listed(line);
+            else if (current != null && line.StartsWith("  data RhinoRebar_Data "))
+            {
+                string pair = line["  data RhinoRebar_Data ".Length..];
+                current.Data[pair[..pair.IndexOf('=')]] = pair[(pair.IndexOf('=') + 1)..];
+            }
+            else if (!line.StartsWith("  ")) current = null;
+        }
+        return result;
+    }
+
+    public sealed class Listed(string line)
+    {
+        public string Line { get; } = line;
+        public Dictionary<string, string> Data { get; } = new();
+        public string this[string key] => Data[key];
+    }
+
     public static string StubDll(string name)
     {
         string host = HostDll;

@@ -303,7 +303,7 @@ namespace RhinoRebar.Core
                     auxPointRef = auxPointRef + delta;
 
                 var clone = geom.Duplicate();
-                RebarMetadata.SetSketchAssociation(clone, newSketchGroupId, auxPointRef, 0.0);
+                RebarMetadata.SetSketchAssociation(clone, newSketchGroupId, auxPointRef, RebarMetadata.GetSketchBarLength(geom));
                 ReplaceGeometry(doc, obj.Id, clone);
                 return;
             }

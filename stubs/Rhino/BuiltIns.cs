@@ -47,10 +47,11 @@ namespace RhinoHost
             _ => "object",
         };
 
-        private static bool GetPoint(string prompt, out Point3d point, Point3d? basePoint = null)
+        private static bool GetPoint(string prompt, out Point3d point, Point3d? basePoint = null, bool acceptNothing = false)
         {
             var gp = new GetPoint();
             gp.SetCommandPrompt(prompt);
+            gp.AcceptNothing(acceptNothing);
             if (basePoint.HasValue) gp.SetBasePoint(basePoint.Value, true);
             point = gp.Get() == GetResult.Point ? gp.Point() : Point3d.Unset;
             return point.IsValid;
@@ -116,7 +117,7 @@ namespace RhinoHost
             if (objects == null || !GetPoint("Point to " + verb + " from", out var from)) return Result.Cancel;
             do
             {
-                if (!GetPoint("Point to " + verb + " to", out var to, from)) return copy ? Result.Success : Result.Cancel;
+                if (!GetPoint("Point to " + verb + " to", out var to, from, copy)) return copy ? Result.Success : Result.Cancel;
                 var xf = Rhino.Geometry.Transform.Translation(to - from);
                 foreach (var obj in objects) doc.Objects.Transform(obj.Id, xf, !copy);
             } while (copy);
@@ -214,7 +215,12 @@ namespace RhinoHost
                 string line = $"#{obj.RuntimeSerialNumber} {obj.Id} {Kind(obj)} layer={layer?.FullPath}";
                 if (obj.Attributes.Space == ActiveSpace.PageSpace) line += " space=page";
                 if (obj.Attributes.GroupCount > 0) line += " groups=" + string.Join(",", obj.Attributes.GetGroupList());
-                if (obj.Geometry is Curve c) line += string.Format(CultureInfo.InvariantCulture, " length={0:0.###} {1}", c.GetLength(), c.IsClosed ? "closed" : "open");
+                if (obj.Geometry is Curve c)
+                {
+                    var box = c.GetBoundingBox(true);
+                    line += string.Format(CultureInfo.InvariantCulture, " length={0:0.###} {1} box={2:0.###},{3:0.###}..{4:0.###},{5:0.###}",
+                        c.GetLength(), c.IsClosed ? "closed" : "open", box.Min.X, box.Min.Y, box.Max.X, box.Max.Y);
+                }
                 if (obj.Geometry is AnnotationBase a) line += $" text=\"{a.PlainText.Replace("\r", "").Replace("\n", "\\n")}\"";
                 RhinoApp.WriteLine(line);
                 Dump("  data", obj.Geometry.UserDictionary);

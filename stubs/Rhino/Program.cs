@@ -35,8 +35,16 @@ namespace RhinoHost
                 if (args[i] == "--plugin" && i + 1 < args.Length) pluginPath = args[++i];
                 else script = args[i];
             }
-            _reader = script != null ? new StreamReader(script) : Console.In;
             if (!Start(pluginPath)) return 1;
+            Execute(script != null ? new StreamReader(script) : Console.In);
+            PlugIn.Shutdown();
+            return 0;
+        }
+
+        /// <summary>Runs the command lines read from the input until it ends.</summary>
+        public static void Execute(TextReader input)
+        {
+            _reader = input;
             while (true)
             {
                 string token = NextToken(null, true);
@@ -44,8 +52,6 @@ namespace RhinoHost
                 RunCommand(token);
                 Idle();
             }
-            PlugIn.Shutdown();
-            return 0;
         }
 
         public static bool Start(string pluginPath)
@@ -74,8 +80,13 @@ namespace RhinoHost
                 var command = (Command)Activator.CreateInstance(type);
                 Commands[command.EnglishName] = command;
             }
+            // Each registered panel is created and shown, as Rhino shows a docked panel.
             foreach (var panel in Panels.Registered)
-                PanelInstances.Add(Activator.CreateInstance(panel.PanelType));
+            {
+                var instance = (Eto.Forms.Control)Activator.CreateInstance(panel.PanelType);
+                HeadlessHandler.Load(instance);
+                PanelInstances.Add(instance);
+            }
             Idle();
             return true;
         }
@@ -114,7 +125,7 @@ namespace RhinoHost
         {
             while (Tokens.Count == 0)
             {
-                string line = _reader.ReadLine();
+                string line = _reader?.ReadLine();
                 if (line == null) return null;
                 var parts = Tokenize(line);
                 if (parts.Count == 0)

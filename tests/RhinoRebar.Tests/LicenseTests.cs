@@ -23,6 +23,21 @@ public class LicenseJobTests
     }
 
     [Fact]
+    public void LicenceDialogRemovesAStoredKeyAfterAsking()
+    {
+        string config = Host.NewConfigFolder();
+        string key = Path.Combine(config, "RhinoRebar", "license.key");
+        Directory.CreateDirectory(Path.GetDirectoryName(key)!);
+        File.WriteAllText(key, "LIC1-abc.def");
+
+        string output = Host.Run("_rrLicense\n\"No, thanks\"\n\"Remove license\"\nNo\n\"Remove license\"\nYes\nClose\n", config);
+
+        Assert.Contains("Dialog: Activate RhinoRebar [Remove license | Activate | Close", output);
+        Assert.Equal(2, output.Split("Remove the RhinoRebar license from this computer?").Length - 1);
+        Assert.False(File.Exists(key));
+    }
+
+    [Fact]
     public void EndedTrialRefusesOtherCommands()
     {
         string config = Host.NewConfigFolder();

@@ -54,29 +54,19 @@ public class AnalyticsJobTests
 public class AnalyticsConsentTests
 {
     [Fact]
-    public void TheSavedAnswerIsReadBack()
+    public void TheSavedAnswerIsReadBack() => Host.WithConfigFolder(config =>
     {
-        string config = Host.NewConfigFolder();
-        string previous = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
-        try
-        {
-            string file = Path.Combine(config, "RhinoRebar", "analytics.txt");
-            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        string file = Path.Combine(config, "RhinoRebar", "analytics.txt");
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
 
-            File.WriteAllText(file, "yes;2026-01-01");
-            UsageAnalytics.Load();
-            Assert.True(UsageAnalytics.IsEnabled);
+        File.WriteAllText(file, "yes;2026-01-01");
+        UsageAnalytics.Load();
+        Assert.True(UsageAnalytics.IsEnabled);
 
-            UsageAnalytics.SetConsent(false);
-            Assert.StartsWith("no;", File.ReadAllText(file));
-            UsageAnalytics.Load();
-            Assert.False(UsageAnalytics.IsEnabled);
-            Assert.True(UsageAnalytics.HasAnswered);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", previous);
-        }
-    }
+        UsageAnalytics.SetConsent(false);
+        Assert.StartsWith("no;", File.ReadAllText(file));
+        UsageAnalytics.Load();
+        Assert.False(UsageAnalytics.IsEnabled);
+        Assert.True(UsageAnalytics.HasAnswered);
+    });
 }

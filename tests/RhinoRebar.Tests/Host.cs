@@ -52,6 +52,15 @@ internal static class Host
         return Path.Combine(dir!.FullName, "stubs", "Rhino", "bin", configuration, "net10.0", "Rhino.dll");
     }
 
+    /// <summary>Runs in-process code with XDG_CONFIG_HOME pointing at a fresh folder, then restores it.</summary>
+    public static void WithConfigFolder(Action<string> body)
+    {
+        string config = NewConfigFolder(), previous = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+        try { body(config); }
+        finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", previous); }
+    }
+
     public static string NewConfigFolder() => Directory.CreateTempSubdirectory("rhinorebar-test-").FullName;
 
     public static string Run(string script, string configFolder = null, IDictionary<string, string> environment = null, Func<bool> keepInputOpenUntil = null)

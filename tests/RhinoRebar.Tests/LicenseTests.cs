@@ -101,31 +101,21 @@ public class LicenseKeyTests
 public class TrialPeriodTests
 {
     [Fact]
-    public void TheEarliestStartAndTheLatestSeenDateAreKept()
+    public void TheEarliestStartAndTheLatestSeenDateAreKept() => Host.WithConfigFolder(config =>
     {
-        string config = Host.NewConfigFolder();
-        string previous = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
-        try
-        {
-            string file = Path.Combine(config, "RhinoRebar", "trial.dat");
-            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-            string start = DateTime.Today.AddDays(-5).ToString("yyyy-MM-dd"), seen = DateTime.Today.AddDays(3).ToString("yyyy-MM-dd");
-            File.WriteAllText(file, start + ";" + seen);
+        string file = Path.Combine(config, "RhinoRebar", "trial.dat");
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        string start = DateTime.Today.AddDays(-5).ToString("yyyy-MM-dd"), seen = DateTime.Today.AddDays(3).ToString("yyyy-MM-dd");
+        File.WriteAllText(file, start + ";" + seen);
 
-            TrialPeriod.Load();
+        TrialPeriod.Load();
 
-            // The clock was set back: days are counted to the last date seen, 8 days after the start.
-            Assert.Equal(6, TrialPeriod.DaysLeft);
-            Assert.Equal(start + ";" + seen, File.ReadAllText(file));
+        // The clock was set back: days are counted to the last date seen, 8 days after the start.
+        Assert.Equal(6, TrialPeriod.DaysLeft);
+        Assert.Equal(start + ";" + seen, File.ReadAllText(file));
 
-            File.WriteAllText(file, "not a date");
-            TrialPeriod.Load();
-            Assert.Equal(14, TrialPeriod.DaysLeft);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", previous);
-        }
-    }
+        File.WriteAllText(file, "not a date");
+        TrialPeriod.Load();
+        Assert.Equal(14, TrialPeriod.DaysLeft);
+    });
 }

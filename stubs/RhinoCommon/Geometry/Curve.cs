@@ -59,7 +59,7 @@ namespace Rhino.Geometry
         {
             if (!IsArc) return Line(xf * A, xf * B);
             var a = Arc;
-            Point3d s = xf * a.StartPoint, e = xf * a.EndPoint;
+            Point3d s = xf * a.StartPoint;
             Point3d c = xf * a.Center;
             // The transformed start tangent keeps the turning sense, mirrored or not.
             Vector3d n = Vector3d.CrossProduct(s - c, xf * a.TangentAt(0));
@@ -487,7 +487,12 @@ namespace Rhino.Geometry
             for (int j = 0; j < joins; j++)
             {
                 var a = off[j]; var b = off[(j + 1) % count];
-                if (a.B.DistanceTo(b.A) <= tolerance) { off[(j + 1) % count] = Move(b, a.B, true); continue; }
+                if (a.B.DistanceTo(b.A) <= tolerance)
+                {
+                    // Pieces that already meet (smooth joins) are closed exactly.
+                    if (!b.IsArc) off[(j + 1) % count] = Seg.Line(a.B, b.B);
+                    continue;
+                }
                 if (!a.IsArc && !b.IsArc && LineLine(a, b, plane, out Point3d x))
                 {
                     off[j] = Seg.Line(a.A, x);
@@ -513,12 +518,6 @@ namespace Rhino.Geometry
             Vector3d left = Vector3d.CrossProduct(normal, TangentAt(t));
             double sign = left * (directionPoint - PointAt(t)) >= 0 ? 1 : -1;
             return Offset(plane, sign * Math.Abs(distance), tolerance, cornerStyle);
-        }
-
-        private static Seg Move(Seg s, Point3d start, bool _)
-        {
-            if (s.IsArc) return s;
-            return Seg.Line(start, s.B);
         }
 
         private static bool LineLine(Seg a, Seg b, Plane plane, out Point3d x)

@@ -239,41 +239,18 @@ namespace Rhino.Input.Custom
 
     public class GetNumber : GetBaseClass
     {
-        private double? _default;
-        internal double? Lower, Upper;
-        internal bool LowerStrict, UpperStrict;
+        private double? _default, _lower, _upper;
+        private bool _lowerStrict, _upperStrict;
         public void SetDefaultNumber(double defaultNumber) { _default = defaultNumber; }
-        public void SetLowerLimit(double lowerLimit, bool strictlyGreaterThan) { Lower = lowerLimit; LowerStrict = strictlyGreaterThan; }
-        public void SetUpperLimit(double upperLimit, bool strictlyLessThan) { Upper = upperLimit; UpperStrict = strictlyLessThan; }
+        public void SetLowerLimit(double lowerLimit, bool strictlyGreaterThan) { _lower = lowerLimit; _lowerStrict = strictlyGreaterThan; }
+        public void SetUpperLimit(double upperLimit, bool strictlyLessThan) { _upper = upperLimit; _upperStrict = strictlyLessThan; }
+        public GetResult Get() => GetValue(false);
+
+        /// <summary>A typed number within the limits (a whole one for integers), or the default on Enter.</summary>
         internal GetResult GetValue(bool integer) => Prompt(t =>
         {
             if (t == null) { if (!_default.HasValue) return null; _number = _default.Value; return GetResult.Number; }
-            if (!double.TryParse(t, NumberStyles.Float, CultureInfo.InvariantCulture, out double d)) return null;
-            if (integer) d = Math.Round(d);
-            if (Lower.HasValue && (LowerStrict ? d <= Lower : d < Lower) || Upper.HasValue && (UpperStrict ? d >= Upper : d > Upper))
-            {
-                RhinoApp.WriteLine("The value is out of range.");
-                return null;
-            }
-            _number = d;
-            return GetResult.Number;
-        }, _default.HasValue);
-        public GetResult Get() => GetValue(false);
-    }
-
-    public class GetInteger : GetBaseClass
-    {
-        private readonly GetNumber _inner = new GetNumber();
-        private int? _default;
-        public void SetDefaultInteger(int defaultValue) { _default = defaultValue; }
-        public void SetLowerLimit(int lowerLimit, bool strictlyGreaterThan) { _lower = lowerLimit; _lowerStrict = strictlyGreaterThan; }
-        public void SetUpperLimit(int upperLimit, bool strictlyLessThan) { _upper = upperLimit; _upperStrict = strictlyLessThan; }
-        private int? _lower, _upper; private bool _lowerStrict, _upperStrict;
-        public new int Number() => (int)_number;
-        public GetResult Get() => Prompt(t =>
-        {
-            if (t == null) { if (!_default.HasValue) return null; _number = _default.Value; return GetResult.Number; }
-            if (!double.TryParse(t, NumberStyles.Float, CultureInfo.InvariantCulture, out double d) || d != Math.Round(d)) return null;
+            if (!double.TryParse(t, NumberStyles.Float, CultureInfo.InvariantCulture, out double d) || integer && d != Math.Round(d)) return null;
             if (_lower.HasValue && (_lowerStrict ? d <= _lower : d < _lower) || _upper.HasValue && (_upperStrict ? d >= _upper : d > _upper))
             {
                 RhinoApp.WriteLine("The value is out of range.");
@@ -282,6 +259,15 @@ namespace Rhino.Input.Custom
             _number = d;
             return GetResult.Number;
         }, _default.HasValue);
+    }
+
+    public class GetInteger : GetNumber
+    {
+        public void SetDefaultInteger(int defaultValue) => SetDefaultNumber(defaultValue);
+        public void SetLowerLimit(int lowerLimit, bool strictlyGreaterThan) => base.SetLowerLimit(lowerLimit, strictlyGreaterThan);
+        public void SetUpperLimit(int upperLimit, bool strictlyLessThan) => base.SetUpperLimit(upperLimit, strictlyLessThan);
+        public new int Number() => (int)_number;
+        public new GetResult Get() => GetValue(true);
     }
 
     public class GetPointMouseEventArgs : EventArgs

@@ -12,7 +12,7 @@ public class BarCommandTests
         string output = Host.Run(
             "_Rectangle 0,0 300,500\n_Circle 1000,0 200\n" +
             "-_rrStirrup #1 Hooks=Hook90 290,490 PickDistributionLength 0,0 1500,0\n" +
-            "-_rrStirrup #2 Diameter=12 Cover=25 1200,0 3\n_List\n");
+            "-_rrStirrup #2 Diameter=12 Cover=25 1200,0 3\n_SelNone\n-_rrStirrup #3\n_List\n");
         var objects = Host.Objects(output);
 
         var stirrup = objects[3];
@@ -29,6 +29,8 @@ public class BarCommandTests
         Assert.Equal("[350]", hoop["SegmentLengths"]);
         Assert.Equal("3", hoop["Quantity"]);
         Assert.Contains("Hoop hooks at 0°.", output);
+        // A bar outline is closed but has bends, not corners.
+        Assert.Contains("Stirrups need a circle or a closed polyline boundary", output);
     }
 
     [Fact]

@@ -149,8 +149,16 @@ namespace RhinoHost
             var doc = RhinoDoc.ActiveDoc;
             if (Commands.TryGetValue(name, out var command))
             {
-                var r = command.Run(doc, mode);
-                return r;
+                try
+                {
+                    return command.Run(doc, mode);
+                }
+                catch (Exception ex)
+                {
+                    // Rhino reports a command's exception and goes on; so does the host.
+                    RhinoApp.WriteLine($"{name} failed: {ex}");
+                    return Result.Failure;
+                }
             }
             if (BuiltIns.TryRun(name, doc, out var result)) return result;
             RhinoApp.WriteLine($"Unknown command: {name}");

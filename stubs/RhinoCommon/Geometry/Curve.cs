@@ -111,23 +111,23 @@ namespace Rhino.Geometry
             return pc;
         }
 
-        /// <summary>A copy of the same kind of curve holding other segments.</summary>
+        /// <summary>
+        /// A curve of the same kind holding other pieces: line, arc and polyline curves stay of
+        /// their kind while their pieces allow it; poly-curves and NURBS curves keep their type.
+        /// </summary>
         internal Curve WithSegs(List<Seg> segs)
         {
             if (segs.Count == 0) return null;
-            if (this is PolyCurve || this is NurbsCurve || (this is LineCurve && (segs.Count != 1 || segs[0].IsArc))
-                || (this is ArcCurve && (segs.Count != 1 || !segs[0].IsArc)) || (this is PolylineCurve && segs.Any(s => s.IsArc)))
+            if (this is LineCurve || this is ArcCurve || this is PolylineCurve)
             {
-                if (this is LineCurve || this is ArcCurve || this is PolylineCurve) return FromSegs(segs);
-                var c = (Curve)MemberwiseClone();
-                c.CopyUserDataFrom(this);
-                c.Segs = segs;
-                c._domain = null;
-                return c;
+                var r = FromSegs(segs);
+                return r is LineCurve && this is PolylineCurve ? new PolylineCurve(new[] { segs[0].A, segs[0].B }) : r;
             }
-            var r = FromSegs(segs);
-            if (r is LineCurve && this is PolylineCurve) r = new PolylineCurve(new[] { segs[0].A, segs[0].B });
-            return r;
+            var c = (Curve)MemberwiseClone();
+            c.CopyUserDataFrom(this);
+            c.Segs = segs;
+            c._domain = null;
+            return c;
         }
 
         public double GetLength() => Segs.Sum(s => s.Length);

@@ -23,11 +23,9 @@ namespace Rhino
         public const double UnsetValue = -1.23432101234321E+308;
         public const double ZeroTolerance = 2.3283064365386963e-10;
         public const double SqrtEpsilon = 1.490116119385e-8;
-        public const double DefaultAngleTolerance = Math.PI / 180.0;
         public static double ToRadians(double degrees) => degrees * Math.PI / 180.0;
         public static double ToDegrees(double radians) => radians * 180.0 / Math.PI;
         public static bool IsValidDouble(double x) => x != UnsetValue && !double.IsNaN(x) && !double.IsInfinity(x) && Math.Abs(x) < 1e300;
-        public static bool EpsilonEquals(double x, double y, double epsilon) => Math.Abs(x - y) <= epsilon;
         public static double Clamp(double value, double bound1, double bound2) => Math.Max(Math.Min(bound1, bound2), Math.Min(value, Math.Max(bound1, bound2)));
         public static int Clamp(int value, int bound1, int bound2) => Math.Max(Math.Min(bound1, bound2), Math.Min(value, Math.Max(bound1, bound2)));
 
@@ -64,7 +62,6 @@ namespace Rhino
         public static void Write(string message) => Output?.Invoke(message);
         public static bool RunScript(string script, bool echo) => ScriptRunner != null && ScriptRunner(script);
         public static bool RunScript(uint documentSerialNumber, string script, bool echo) => RunScript(script, echo);
-        public static void InvokeOnUiThread(Delegate method, params object[] args) => method.DynamicInvoke(args);
         internal static void RaiseIdle() => Idle?.Invoke(null, EventArgs.Empty);
     }
 
@@ -119,8 +116,6 @@ namespace Rhino
         public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Millimeters;
         public UnitSystem PageUnitSystem { get; set; } = UnitSystem.Millimeters;
         public double ModelAbsoluteTolerance { get; set; } = 0.001;
-        public double ModelAngleToleranceRadians { get; set; } = RhinoMath.ToRadians(1.0);
-        public double ModelAngleToleranceDegrees => RhinoMath.ToDegrees(ModelAngleToleranceRadians);
         public bool ModelSpaceAnnotationScalingEnabled { get; set; }
         public bool UndoActive { get; private set; }
         public bool RedoActive => false;

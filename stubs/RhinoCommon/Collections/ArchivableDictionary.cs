@@ -43,7 +43,6 @@ namespace Rhino.Collections
         public string GetString(string key, string defaultValue) => Get(key, defaultValue);
         public Guid GetGuid(string key, Guid defaultValue) => Get(key, defaultValue);
         public Point3d GetPoint3d(string key, Point3d defaultValue) => Get(key, defaultValue);
-        public Vector3d GetVector3d(string key, Vector3d defaultValue) => Get(key, defaultValue);
         public bool GetBool(string key) => Get(key, false);
         public int GetInteger(string key) => Get(key, 0);
         public double GetDouble(string key) => GetDouble(key, 0.0);
@@ -56,12 +55,6 @@ namespace Rhino.Collections
             value = Get<ArchivableDictionary>(key, null);
             return value != null;
         }
-        public bool TryGetString(string key, out string value) { value = Get<string>(key, null); return value != null; }
-        public bool TryGetGuid(string key, out Guid value) { bool ok = _items.TryGetValue(key, out object v) && v is Guid; value = ok ? (Guid)v : Guid.Empty; return ok; }
-        public bool TryGetInteger(string key, out int value) { bool ok = _items.TryGetValue(key, out object v) && v is int; value = ok ? (int)v : 0; return ok; }
-        public bool TryGetDouble(string key, out double value) { bool ok = _items.TryGetValue(key, out object v) && (v is double || v is int); value = ok ? Convert.ToDouble(v) : 0; return ok; }
-        public bool TryGetBool(string key, out bool value) { bool ok = _items.TryGetValue(key, out object v) && v is bool; value = ok && (bool)v; return ok; }
-        public bool TryGetPoint3d(string key, out Point3d value) { bool ok = _items.TryGetValue(key, out object v) && v is Point3d; value = ok ? (Point3d)v : Point3d.Unset; return ok; }
 
         /// <summary>Deep copy: nested dictionaries, arrays and geometry are copied too.</summary>
         public ArchivableDictionary Clone()

@@ -10,7 +10,6 @@ namespace Rhino.Commands
     {
         internal CommandEventArgs(string englishName, Result result, RhinoDoc doc) { CommandEnglishName = englishName; CommandResult = result; Document = doc; }
         public string CommandEnglishName { get; }
-        public string CommandLocalName => CommandEnglishName;
         public Result CommandResult { get; }
         public RhinoDoc Document { get; }
     }

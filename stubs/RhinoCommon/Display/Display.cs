@@ -15,11 +15,6 @@ namespace Rhino.Display
         public string Name { get; set; }
         private Plane _cplane = Plane.WorldXY;
         public Plane ConstructionPlane() => _cplane;
-        public void SetConstructionPlane(Plane plane) { _cplane = plane; }
-        public bool IsParallelProjection => true;
-        public Vector3d CameraZ => Vector3d.ZAxis;
-        public double PixelsPerUnit => 1.0;
-        public bool GetWorldToScreenScale(Point3d pointInFrustum, out double pixelsPerUnit) { pixelsPerUnit = 1.0; return true; }
     }
 
     public class RhinoView
@@ -27,7 +22,6 @@ namespace Rhino.Display
         internal RhinoView(string name) { MainViewport = new RhinoViewport(name); ActiveViewport = MainViewport; }
         public RhinoViewport MainViewport { get; }
         public RhinoViewport ActiveViewport { get; internal set; }
-        public Guid ActiveViewportID => ActiveViewport.Id;
         public void Redraw() => RhinoDoc.ActiveDoc?.Views.Redraw();
     }
 
@@ -36,8 +30,6 @@ namespace Rhino.Display
         internal RhinoPageView(string pageName) : base(pageName) { PageName = pageName; }
         public string PageName { get; set; }
         public bool PageIsActive => ActiveViewport == MainViewport;
-        public double PageWidth { get; set; } = 420;
-        public double PageHeight { get; set; } = 297;
     }
 
     public class DisplayPipeline
@@ -49,21 +41,12 @@ namespace Rhino.Display
         public void DrawLine(Line line, Color color) { }
         public void DrawLine(Point3d from, Point3d to, Color color, int thickness) { }
         public void DrawLine(Point3d from, Point3d to, Color color) { }
-        public void DrawDottedLine(Point3d from, Point3d to, Color color) { }
-        public void DrawPoint(Point3d point, Color color) { }
-        public void DrawPoint(Point3d point) { }
-        public void DrawCircle(Circle circle, Color color, int thickness) { }
-        public void DrawCircle(Circle circle, Color color) { }
-        public void DrawArc(Arc arc, Color color, int thickness) { }
         public void DrawPolyline(IEnumerable<Point3d> polyline, Color color, int thickness) { }
-        public void DrawDot(Point3d worldPosition, string text, Color dotColor, Color textColor) { }
-        public void DrawDot(Point3d worldPosition, string text) { }
         public void Draw2dText(string text, Color color, Point3d worldPosition, bool middleJustified, int height) { }
         public void Draw2dText(string text, Color color, Point3d worldPosition, bool middleJustified) { }
         public void DrawText(TextEntity text, Color color) { }
         public void DrawText(TextEntity text, Color color, double scale) { }
         public void DrawAnnotation(AnnotationBase annotation, Color color) { }
-        public void DrawArrow(Line line, Color color) { }
         public RhinoViewport Viewport { get; internal set; }
     }
 

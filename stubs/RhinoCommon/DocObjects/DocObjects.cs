@@ -18,8 +18,6 @@ namespace Rhino.DocObjects
     }
 
     public enum ActiveSpace { None = 0, ModelSpace = 1, PageSpace = 2 }
-    public enum ObjectMode { Normal = 0, Hidden = 1, Locked = 2 }
-    public enum ObjectColorSource { ColorFromLayer = 0, ColorFromObject = 1, ColorFromMaterial = 2, ColorFromParent = 3 }
     public enum ObjectPlotColorSource { PlotColorFromLayer = 0, PlotColorFromObject = 1, PlotColorFromDisplay = 2, PlotColorFromParent = 3 }
     public enum ObjectPlotWeightSource { PlotWeightFromLayer = 0, PlotWeightFromObject = 1, PlotWeightFromParent = 3 }
 
@@ -40,9 +38,6 @@ namespace Rhino.DocObjects
         public Guid ViewportId { get; set; }
         public ActiveSpace Space { get; set; } = ActiveSpace.ModelSpace;
         public bool Visible { get; set; } = true;
-        public ObjectMode Mode { get; set; } = ObjectMode.Normal;
-        public ObjectColorSource ColorSource { get; set; }
-        public System.Drawing.Color ObjectColor { get; set; } = System.Drawing.Color.Black;
         public ObjectPlotWeightSource PlotWeightSource { get; set; }
         public ObjectPlotColorSource PlotColorSource { get; set; }
         public System.Drawing.Color PlotColor { get; set; } = System.Drawing.Color.Black;
@@ -53,7 +48,6 @@ namespace Rhino.DocObjects
         public int GroupCount => _groups.Count;
         public int[] GetGroupList() => _groups.Count == 0 ? null : _groups.ToArray();
         public void AddToGroup(int groupIndex) { if (!_groups.Contains(groupIndex)) _groups.Add(groupIndex); }
-        public void RemoveFromGroup(int groupIndex) => _groups.Remove(groupIndex);
         public void RemoveFromAllGroups() => _groups.Clear();
         public bool SetUserString(string key, string value)
         {
@@ -62,8 +56,6 @@ namespace Rhino.DocObjects
         }
         public string GetUserString(string key) => _userStrings[key];
         public NameValueCollection GetUserStrings() => new NameValueCollection(_userStrings);
-        public bool DeleteUserString(string key) { _userStrings.Remove(key); return true; }
-        public int UserStringCount => _userStrings.Count;
 
         public ObjectAttributes Duplicate()
         {
@@ -98,11 +90,8 @@ namespace Rhino.DocObjects
             _ => ObjectType.None,
         };
         public string Name => Attributes.Name;
-        public int IsSelected(bool checkSubObjects) => Selected ? 1 : 0;
         public int Select(bool on) => Document.Objects.Select(Id, on) ? 1 : 0;
         public bool IsValid => Geometry?.IsValid == true;
-        public GeometryBase DuplicateGeometry() => Geometry?.Duplicate();
-        public bool CommitChanges() => Document.Objects.ModifyAttributes(this, Attributes, true);
     }
 
     public class ObjRef
@@ -119,7 +108,6 @@ namespace Rhino.DocObjects
         public GeometryBase Geometry() => _object?.Geometry;
         public Curve Curve() => _object?.Geometry as Curve;
         public Point3d SelectionPoint() => _selectionPoint;
-        public ObjectType GeometryComponentType => _object?.ObjectType ?? ObjectType.None;
     }
 
     public class Layer : ModelComponent
@@ -130,7 +118,6 @@ namespace Rhino.DocObjects
         public int Index { get; internal set; } = -1;
         public Guid ParentLayerId { get; set; }
         public bool IsVisible { get; set; } = true;
-        public bool IsLocked { get; set; }
         public System.Drawing.Color Color { get; set; } = System.Drawing.Color.Black;
         public System.Drawing.Color PlotColor { get; set; } = System.Drawing.Color.Black;
         public double PlotWeight { get; set; }
@@ -146,8 +133,6 @@ namespace Rhino.DocObjects
             }
         }
         public void SetPersistentVisibility(bool persistentVisibility) { PersistentVisibility = persistentVisibility; }
-        public bool GetPersistentVisibility() => PersistentVisibility ?? IsVisible;
-        public static Layer GetDefaultLayerProperties() => new Layer();
         internal Layer Copy() => (Layer)MemberwiseClone();
     }
 
@@ -161,8 +146,6 @@ namespace Rhino.DocObjects
     public class DimensionStyle : ModelComponent
     {
         public enum ArrowType { None = 0, UserBlock = 1, SolidTriangle = 2, Dot = 3, Tick = 4, ShortTriangle = 5, OpenArrow = 6, Rectangle = 7, LongTriangle = 8, LongerTriangle = 9 }
-        public enum LeaderContentAngleStyle { Horizontal = 0, Aligned = 1, Rotated = 2 }
-        public enum TextLocation { AboveDimLine = 0, InDimLine = 1, HorizontalToView = 2 }
 
         public string Name { get; set; } = "Default";
         public Guid Id { get; internal set; } = Guid.NewGuid();
@@ -190,9 +173,6 @@ namespace Rhino.DocObjects
         public ArrowType ArrowType1 { get; set; } = ArrowType.SolidTriangle;
         public ArrowType ArrowType2 { get; set; } = ArrowType.SolidTriangle;
         public ArrowType LeaderArrowType { get; set; } = ArrowType.SolidTriangle;
-        public int LengthResolution { get; set; } = 2;
-        public TextLocation DimTextLocation { get; set; }
-        public LeaderContentAngleStyle LeaderContentAngleType { get; set; }
         public bool IsDeleted { get; internal set; }
 
         public DimensionStyle Duplicate() => (DimensionStyle)MemberwiseClone();

@@ -67,7 +67,6 @@ namespace Rhino
     {
         internal DocumentEventArgs(RhinoDoc doc) { Document = doc; }
         public RhinoDoc Document { get; }
-        public uint DocumentSerialNumber => 1;
     }
 
     public class DocumentOpenEventArgs : DocumentEventArgs

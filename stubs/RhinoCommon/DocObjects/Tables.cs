@@ -14,17 +14,7 @@ namespace Rhino.DocObjects
         public bool NormalObjects { get; set; } = true;
         public bool LockedObjects { get; set; } = true;
         public bool HiddenObjects { get; set; }
-        public bool DeletedObjects { get; set; }
-        public bool ActiveObjects { get; set; } = true;
-        public bool ReferenceObjects { get; set; } = true;
-        public bool IncludeLights { get; set; }
-        public bool IncludeGrips { get; set; }
-        public bool IncludePhantoms { get; set; }
-        public bool SelectedObjectsFilter { get; set; }
-        public bool VisibleFilter { get; set; }
         public ObjectType ObjectTypeFilter { get; set; } = ObjectType.AnyObject;
-        public int LayerIndexFilter { get; set; } = -1;
-        public string NameFilter { get; set; }
     }
 }
 
@@ -56,8 +46,6 @@ namespace Rhino.DocObjects.Tables
 
         public Guid AddCurve(Curve curve) => Add(curve, null);
         public Guid AddCurve(Curve curve, ObjectAttributes attributes) => Add(curve, attributes);
-        public Guid AddLine(Point3d from, Point3d to) => Add(new LineCurve(from, to), null);
-        public Guid AddLine(Point3d from, Point3d to, ObjectAttributes attributes) => Add(new LineCurve(from, to), attributes);
         public Guid AddText(TextEntity text, ObjectAttributes attributes) => Add(text, attributes);
         public Guid AddText(TextEntity text) => Add(text, null);
         public Guid AddLeader(Leader leader, ObjectAttributes attributes) => Add(leader, attributes);
@@ -68,7 +56,6 @@ namespace Rhino.DocObjects.Tables
         public Guid Add(GeometryBase geometry) => Add(geometry, null, true);
 
         public RhinoObject FindId(Guid id) => id == Guid.Empty ? null : _objects.LastOrDefault(o => o.Id == id && !o.IsDeleted);
-        public RhinoObject Find(Guid id) => FindId(id);
         internal RhinoObject FindAny(Guid id) => _objects.LastOrDefault(o => o.Id == id);
         internal RhinoObject FindSerial(int serial) => _objects.FirstOrDefault(o => o.RuntimeSerialNumber == serial && !o.IsDeleted);
 
@@ -76,13 +63,8 @@ namespace Rhino.DocObjects.Tables
         {
             foreach (var o in _objects.ToList())
             {
-                if (o.IsDeleted && !settings.DeletedObjects) continue;
-                if (!o.IsDeleted && !Passes(o, settings)) continue;
+                if (o.IsDeleted || !Passes(o, settings)) continue;
                 if ((o.ObjectType & settings.ObjectTypeFilter) == 0) continue;
-                if (settings.LayerIndexFilter >= 0 && o.Attributes.LayerIndex != settings.LayerIndexFilter) continue;
-                if (settings.NameFilter != null && o.Attributes.Name != settings.NameFilter) continue;
-                if (settings.SelectedObjectsFilter && !o.Selected) continue;
-                if (settings.VisibleFilter && !IsVisible(o)) continue;
                 yield return o;
             }
         }
@@ -95,11 +77,8 @@ namespace Rhino.DocObjects.Tables
         }
         private bool Passes(RhinoObject o, ObjectEnumeratorSettings s)
         {
-            bool hidden = !IsVisible(o) || o.Attributes.Mode == ObjectMode.Hidden;
-            bool locked = o.Attributes.Mode == ObjectMode.Locked || (o.Attributes.LayerIndex < _doc.Layers.Count && _doc.Layers[o.Attributes.LayerIndex].IsLocked);
-            if (hidden) return s.HiddenObjects;
-            if (locked) return s.LockedObjects;
-            return s.NormalObjects;
+            // Objects are hidden only with their layer here; none is ever locked.
+            return IsVisible(o) ? s.NormalObjects : s.HiddenObjects;
         }
 
         public IEnumerable<RhinoObject> GetSelectedObjects(bool includeLights, bool includeGrips) => _objects.Where(o => !o.IsDeleted && o.Selected).ToList();
@@ -215,14 +194,6 @@ namespace Rhino.DocObjects.Tables
         public int Count => _layers.Count;
         public Layer this[int index] => _layers[index];
         public int CurrentLayerIndex { get; private set; }
-        public Layer CurrentLayer => _layers[CurrentLayerIndex];
-        public bool SetCurrentLayerIndex(int layerIndex, bool quiet)
-        {
-            if (layerIndex < 0 || layerIndex >= Count) return false;
-            CurrentLayerIndex = layerIndex;
-            RhinoDoc.RaiseLayer(_doc, LayerTableEventType.Current, layerIndex);
-            return true;
-        }
 
         public int Add(Layer layer)
         {
@@ -290,8 +261,6 @@ namespace Rhino.DocObjects.Tables
             return _doc.Objects.ModifyAttributes(obj, a, true);
         }
         public Group FindIndex(int groupIndex) => groupIndex >= 0 && groupIndex < Count ? _groups[groupIndex] : null;
-        public RhinoObject[] GroupMembers(int groupIndex) =>
-            _doc.Objects.Where(o => o.Attributes.GetGroupList()?.Contains(groupIndex) == true).ToArray();
     }
 
     public class DimStyleTable : IEnumerable<DimensionStyle>
@@ -307,7 +276,6 @@ namespace Rhino.DocObjects.Tables
         public DimensionStyle this[int index] => _styles[index];
         public int CurrentIndex { get; private set; }
         public DimensionStyle Current => _styles[CurrentIndex];
-        public bool SetCurrent(int index, bool quiet) { if (index < 0 || index >= Count) return false; CurrentIndex = index; return true; }
         public DimensionStyle FindName(string name) => _styles.FirstOrDefault(s => !s.IsDeleted && s.Name == name);
         public DimensionStyle FindId(Guid id) => _styles.FirstOrDefault(s => !s.IsDeleted && s.Id == id);
         public DimensionStyle FindIndex(int index) => index >= 0 && index < Count ? _styles[index] : null;
@@ -355,11 +323,7 @@ namespace Rhino.DocObjects.Tables
             if (!RedrawEnabled || ActiveView == null) return;
             DisplayConduit.RunAll(_doc, ActiveView.ActiveViewport);
         }
-        public RhinoView[] GetViewList(bool includeStandardViews, bool includePageViews) =>
-            _views.Where(v => v is RhinoPageView ? includePageViews : includeStandardViews).ToArray();
         public RhinoPageView[] GetPageViews() => _views.OfType<RhinoPageView>().ToArray();
-        public RhinoView Find(string mainViewportName, bool compareCaseSensitive) =>
-            _views.FirstOrDefault(v => string.Equals(v.MainViewport.Name, mainViewportName, compareCaseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase));
         public RhinoPageView AddPageView(string title)
         {
             var page = new RhinoPageView(title);

@@ -141,7 +141,6 @@ namespace Rhino.Geometry
             && !(Segs.Count == 1 && !Segs[0].IsArc);
         public Point3d PointAtStart => Segs.Count > 0 ? Segs[0].A : Point3d.Unset;
         public Point3d PointAtEnd => Segs.Count > 0 ? Segs[Segs.Count - 1].B : Point3d.Unset;
-        public Vector3d TangentAtStart => Segs.Count > 0 ? Segs[0].Tangent(0) : Vector3d.Unset;
         public Vector3d TangentAtEnd => Segs.Count > 0 ? Segs[Segs.Count - 1].Tangent(Segs[Segs.Count - 1].Length) : Vector3d.Unset;
 
         internal double ToLen(double t)
@@ -168,7 +167,6 @@ namespace Rhino.Geometry
         public Point3d PointAt(double t) { var (i, s) = Locate(ToLen(t)); return Segs[i].At(s); }
         public Vector3d TangentAt(double t) { var (i, s) = Locate(ToLen(t)); return Segs[i].Tangent(s); }
         public Point3d PointAtNormalizedLength(double length) => PointAt(ToParam(length * GetLength()));
-        public Point3d PointAtLength(double length) => PointAt(ToParam(length));
 
         public bool LengthParameter(double segmentLength, out double t)
         {
@@ -310,7 +308,6 @@ namespace Rhino.Geometry
             return true;
         }
 
-        public bool IsPlanar(double tolerance = RhinoMath.ZeroTolerance) => TryGetPlane(out _, tolerance);
 
         public override BoundingBox GetBoundingBox(bool accurate) => GetBoundingBox(Plane.WorldXY, out Box _, true);
 
@@ -639,7 +636,6 @@ namespace Rhino.Geometry
         public ArcCurve(Circle circle) : this(new Arc(circle, 2 * Math.PI)) { }
         public Arc Arc => TryGetArc(out Arc a) ? a : default;
         public double Radius => Segs[0].Arc.Radius;
-        public bool IsCompleteCircle => IsClosed;
     }
 
     public class PolylineCurve : Curve
@@ -649,16 +645,13 @@ namespace Rhino.Geometry
             var pts = points.ToList();
             for (int i = 1; i < pts.Count; i++) Segs.Add(Seg.Line(pts[i - 1], pts[i]));
         }
-        public int PointCount => Segs.Count + 1;
         public Point3d Point(int index) => index == 0 ? Segs[0].A : Segs[index - 1].B;
-        public Polyline ToPolyline() { TryGetPolyline(out Polyline p); return p; }
     }
 
     public class PolyCurve : Curve
     {
         public PolyCurve() { }
         public int SegmentCount => Segs.Count;
-        public Curve SegmentCurve(int index) => FromSegs(new List<Seg> { Segs[index] });
         public bool Append(Curve curve)
         {
             if (curve == null || curve.Segs.Count == 0) return false;

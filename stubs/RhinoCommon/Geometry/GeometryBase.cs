@@ -16,7 +16,6 @@ namespace Rhino.Geometry
         public ArchivableDictionary UserDictionary => _userDictionary;
         public bool HasUserData => _userDictionary.Count > 0 || _userStrings.Count > 0;
         public virtual bool IsValid => true;
-        public bool IsDocumentControlled { get; internal set; }
 
         internal void CopyUserDataFrom(GeometryBase other)
         {
@@ -31,7 +30,6 @@ namespace Rhino.Geometry
         }
         public string GetUserString(string key) => _userStrings[key];
         public NameValueCollection GetUserStrings() => new NameValueCollection(_userStrings);
-        public int UserStringCount => _userStrings.Count;
 
         public abstract GeometryBase Duplicate();
         public abstract bool Transform(Transform xform);
@@ -62,8 +60,6 @@ namespace Rhino.Geometry
     {
         public Plane Plane { get; set; } = Plane.WorldXY;
         public virtual string PlainText { get; set; } = string.Empty;
-        public string RichText { get => PlainText; set => PlainText = value; }
-        public string PlainTextWithFields => PlainText;
         public Guid DimensionStyleId { get; set; }
         public double TextHeight { get; set; } = 1.0;
         public double DimensionScale { get; set; } = 1.0;

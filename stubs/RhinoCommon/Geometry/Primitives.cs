@@ -33,8 +33,6 @@ namespace Rhino.Geometry
         public Plane(Plane other) { this = other; }
 
         public static Plane WorldXY => new Plane(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis);
-        public static Plane WorldYZ => new Plane(Point3d.Origin, Vector3d.YAxis, Vector3d.ZAxis);
-        public static Plane WorldZX => new Plane(Point3d.Origin, Vector3d.ZAxis, Vector3d.XAxis);
         public static Plane Unset => new Plane { Origin = Point3d.Unset, XAxis = Vector3d.Unset, YAxis = Vector3d.Unset, ZAxis = Vector3d.Unset };
         public bool IsValid => Origin.IsValid && ZAxis.IsValid && !ZAxis.IsZero;
         public Vector3d Normal => ZAxis;
@@ -53,12 +51,6 @@ namespace Rhino.Geometry
             return PointAt(s, t);
         }
         public double DistanceTo(Point3d p) => (p - Origin) * ZAxis;
-        public bool RemapToPlaneSpace(Point3d p, out Point3d mapped)
-        {
-            Vector3d d = p - Origin;
-            mapped = new Point3d(d * XAxis, d * YAxis, d * ZAxis);
-            return true;
-        }
         public void Flip()
         {
             Vector3d x = XAxis; XAxis = YAxis; YAxis = x; ZAxis = -ZAxis;
@@ -112,33 +104,6 @@ namespace Rhino.Geometry
             Vector3d axis = Vector3d.CrossProduct(from, to);
             if (!axis.Unitize()) return angle < 1 ? Identity : Rotation(Math.PI, new Plane(center, from).XAxis, center);
             return Rotation(angle, axis, center);
-        }
-        /// <summary>Maps the first plane's frame onto the second's.</summary>
-        public static Transform PlaneToPlane(Plane from, Plane to)
-        {
-            var a = Identity; // world <- from-plane coordinates, inverted
-            a.M00 = from.XAxis.X; a.M01 = from.XAxis.Y; a.M02 = from.XAxis.Z;
-            a.M10 = from.YAxis.X; a.M11 = from.YAxis.Y; a.M12 = from.YAxis.Z;
-            a.M20 = from.ZAxis.X; a.M21 = from.ZAxis.Y; a.M22 = from.ZAxis.Z;
-            Vector3d o = new Vector3d(from.Origin.X, from.Origin.Y, from.Origin.Z);
-            a.M03 = -(from.XAxis * o); a.M13 = -(from.YAxis * o); a.M23 = -(from.ZAxis * o);
-            var b = Identity;
-            b.M00 = to.XAxis.X; b.M10 = to.XAxis.Y; b.M20 = to.XAxis.Z;
-            b.M01 = to.YAxis.X; b.M11 = to.YAxis.Y; b.M21 = to.YAxis.Z;
-            b.M02 = to.ZAxis.X; b.M12 = to.ZAxis.Y; b.M22 = to.ZAxis.Z;
-            b.M03 = to.Origin.X; b.M13 = to.Origin.Y; b.M23 = to.Origin.Z;
-            return b * a;
-        }
-        public static Transform Mirror(Plane plane)
-        {
-            Vector3d n = plane.ZAxis;
-            var t = Identity;
-            t.M00 = 1 - 2 * n.X * n.X; t.M01 = -2 * n.X * n.Y; t.M02 = -2 * n.X * n.Z;
-            t.M10 = -2 * n.Y * n.X; t.M11 = 1 - 2 * n.Y * n.Y; t.M12 = -2 * n.Y * n.Z;
-            t.M20 = -2 * n.Z * n.X; t.M21 = -2 * n.Z * n.Y; t.M22 = 1 - 2 * n.Z * n.Z;
-            Point3d moved = t * plane.Origin;
-            t.M03 = plane.Origin.X - moved.X; t.M13 = plane.Origin.Y - moved.Y; t.M23 = plane.Origin.Z - moved.Z;
-            return t;
         }
         /// <summary>Scale factor of the linear part (uniform transforms only).</summary>
         internal double UniformScale => Math.Pow(Math.Abs(M00 * (M11 * M22 - M12 * M21) - M01 * (M10 * M22 - M12 * M20) + M02 * (M10 * M21 - M11 * M20)), 1.0 / 3.0);
@@ -213,7 +178,6 @@ namespace Rhino.Geometry
         public Point3d Center => Plane.Origin;
         public Vector3d Normal => Plane.ZAxis;
         public double Diameter => 2 * Radius;
-        public double Circumference => 2 * Math.PI * Radius;
         public bool IsValid => Plane.IsValid && Radius > 0;
         public Point3d PointAt(double t) => Plane.Origin + Plane.XAxis * (Radius * Math.Cos(t)) + Plane.YAxis * (Radius * Math.Sin(t));
         public Vector3d TangentAt(double t) { var v = Plane.YAxis * Math.Cos(t) - Plane.XAxis * Math.Sin(t); v.Unitize(); return v; }
@@ -279,8 +243,6 @@ namespace Rhino.Geometry
         public bool IsCircle => Math.Abs(AngleDomain.Length - 2 * Math.PI) <= RhinoMath.ZeroTolerance;
         public Point3d Center => Plane.Origin;
         public double Angle => AngleDomain.Length;
-        public double StartAngle => AngleDomain.T0;
-        public double EndAngle => AngleDomain.T1;
         public double Length => Radius * Angle;
         public double Diameter => 2 * Radius;
         public Point3d StartPoint => PointAt(AngleDomain.T0);
@@ -315,13 +277,6 @@ namespace Rhino.Geometry
         {
             get { double l = 0; for (int i = 1; i < Count; i++) l += this[i - 1].DistanceTo(this[i]); return l; }
         }
-        public Line SegmentAt(int index) => new Line(this[index], this[index + 1]);
-        public Line[] GetSegments()
-        {
-            var lines = new Line[SegmentCount];
-            for (int i = 0; i < lines.Length; i++) lines[i] = SegmentAt(i);
-            return lines;
-        }
         public Point3d First => this[0];
         public Point3d Last => this[Count - 1];
         /// <summary>Removes zero-length segments and merges collinear neighbours; returns the count removed.</summary>
@@ -337,12 +292,7 @@ namespace Rhino.Geometry
             }
             return before - Count;
         }
-        public PolylineCurve ToPolylineCurve() => new PolylineCurve(this);
         public NurbsCurve ToNurbsCurve() => new PolylineCurve(this).ToNurbsCurve();
         public void Transform(Transform xform) { for (int i = 0; i < Count; i++) this[i] = xform * this[i]; }
-        public Point3d CenterPoint()
-        {
-            var b = new BoundingBox(this); return b.Center;
-        }
     }
 }

@@ -25,7 +25,6 @@ namespace Rhino.Geometry
         public static bool operator !=(Point3d a, Point3d b) => !(a == b);
         public static implicit operator Vector3d(Point3d p) => new Vector3d(p.X, p.Y, p.Z);
         public static explicit operator Point3d(Vector3d v) => new Point3d(v.X, v.Y, v.Z);
-        public bool EpsilonEquals(Point3d other, double epsilon) => Math.Abs(X - other.X) <= epsilon && Math.Abs(Y - other.Y) <= epsilon && Math.Abs(Z - other.Z) <= epsilon;
         public bool Equals(Point3d other) => this == other;
         public override bool Equals(object obj) => obj is Point3d p && this == p;
         public override int GetHashCode() => HashCode.Combine(X, Y, Z);
@@ -43,12 +42,6 @@ namespace Rhino.Geometry
         }
     }
 
-    public struct Point2d
-    {
-        public double X, Y;
-        public Point2d(double x, double y) { X = x; Y = y; }
-    }
-
     public struct Vector3d : IEquatable<Vector3d>
     {
         public double X, Y, Z;
@@ -63,7 +56,6 @@ namespace Rhino.Geometry
         public double SquareLength => X * X + Y * Y + Z * Z;
         public bool IsValid => RhinoMath.IsValidDouble(X) && RhinoMath.IsValidDouble(Y) && RhinoMath.IsValidDouble(Z);
         public bool IsZero => X == 0 && Y == 0 && Z == 0;
-        public bool IsTiny(double tolerance = RhinoMath.ZeroTolerance) => Math.Abs(X) <= tolerance && Math.Abs(Y) <= tolerance && Math.Abs(Z) <= tolerance;
         public bool Unitize()
         {
             double l = Length;
@@ -85,7 +77,6 @@ namespace Rhino.Geometry
             if (Math.PI - a <= angleTolerance) return -1;
             return 0;
         }
-        public bool IsPerpendicularTo(Vector3d other, double angleTolerance = Math.PI / 180.0) => Math.Abs(VectorAngle(this, other) - Math.PI / 2) <= angleTolerance;
         public static Vector3d CrossProduct(Vector3d a, Vector3d b) => new Vector3d(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
         public static double Multiply(Vector3d a, Vector3d b) => a * b;
         public static double VectorAngle(Vector3d a, Vector3d b)
@@ -119,7 +110,6 @@ namespace Rhino.Geometry
         public double Mid => (T0 + T1) / 2.0;
         public double Length => T1 - T0;
         public bool IsValid => RhinoMath.IsValidDouble(T0) && RhinoMath.IsValidDouble(T1);
-        public bool IncludesParameter(double t) => t >= Min && t <= Max;
         public double ParameterAt(double normalized) => T0 + normalized * (T1 - T0);
         public double NormalizedParameterAt(double t) => T1 == T0 ? 0 : (t - T0) / (T1 - T0);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1}", T0, T1);
@@ -155,11 +145,6 @@ namespace Rhino.Geometry
         }
         public static BoundingBox Union(BoundingBox a, BoundingBox b) { a.Union(b); return a; }
         public bool Contains(Point3d p) => IsValid && p.X >= Min.X && p.X <= Max.X && p.Y >= Min.Y && p.Y <= Max.Y && p.Z >= Min.Z && p.Z <= Max.Z;
-        public Point3d[] GetCorners() => new[]
-        {
-            new Point3d(Min.X, Min.Y, Min.Z), new Point3d(Max.X, Min.Y, Min.Z), new Point3d(Max.X, Max.Y, Min.Z), new Point3d(Min.X, Max.Y, Min.Z),
-            new Point3d(Min.X, Min.Y, Max.Z), new Point3d(Max.X, Min.Y, Max.Z), new Point3d(Max.X, Max.Y, Max.Z), new Point3d(Min.X, Max.Y, Max.Z),
-        };
         public void Inflate(double amount)
         {
             Min = Min - new Vector3d(amount, amount, amount);

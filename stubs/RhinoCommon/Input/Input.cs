@@ -75,7 +75,6 @@ namespace Rhino.Input.Custom
         public string EnglishName { get; internal set; }
         public string LocalName => EnglishName;
         public int CurrentListOptionIndex { get; internal set; } = -1;
-        public string StringOptionValue { get; internal set; }
         internal string Display()
         {
             if (Int != null) return $"{EnglishName}={Int.CurrentValue}";
@@ -107,12 +106,7 @@ namespace Rhino.Input.Custom
         protected double _number = RhinoMath.UnsetValue;
 
         public void SetCommandPrompt(string prompt) { _prompt = prompt; }
-        public void SetCommandPromptDefault(string defaultValue) { }
         public void AcceptNothing(bool enable) { _acceptNothing = enable; }
-        public void AcceptNumber(bool enable, bool acceptZero) { }
-        public void AcceptString(bool enable) { }
-        public void AcceptUndo(bool enable) { }
-        public void EnableTransparentCommands(bool enable) { }
         public void ClearCommandOptions() { _options.Clear(); }
 
         private int Add(CommandLineOption o)
@@ -122,7 +116,6 @@ namespace Rhino.Input.Custom
             return o.Index;
         }
         public int AddOption(string englishOption) => Add(new CommandLineOption { EnglishName = englishOption });
-        public int AddOption(string englishOption, string englishOptionValue) => Add(new CommandLineOption { EnglishName = englishOption, StringOptionValue = englishOptionValue });
         public int AddOptionInteger(string englishName, ref OptionInteger intValue) => Add(new CommandLineOption { EnglishName = englishName, Int = intValue });
         public int AddOptionDouble(string englishName, ref OptionDouble numberValue) => Add(new CommandLineOption { EnglishName = englishName, Dbl = numberValue });
         public int AddOptionToggle(string englishName, ref OptionToggle toggleValue) => Add(new CommandLineOption { EnglishName = englishName, Toggle = toggleValue });
@@ -234,16 +227,14 @@ namespace Rhino.Input.Custom
             _string = t ?? _default;
             return _string == null ? GetResult.Nothing : GetResult.String;
         }, _default != null);
-        public GetResult GetLiteralString() => Get();
     }
 
     public class GetNumber : GetBaseClass
     {
-        private double? _default, _lower, _upper;
-        private bool _lowerStrict, _upperStrict;
+        private double? _default, _lower;
+        private bool _lowerStrict;
         public void SetDefaultNumber(double defaultNumber) { _default = defaultNumber; }
         public void SetLowerLimit(double lowerLimit, bool strictlyGreaterThan) { _lower = lowerLimit; _lowerStrict = strictlyGreaterThan; }
-        public void SetUpperLimit(double upperLimit, bool strictlyLessThan) { _upper = upperLimit; _upperStrict = strictlyLessThan; }
         public GetResult Get() => GetValue(false);
 
         /// <summary>A typed number within the limits (a whole one for integers), or the default on Enter.</summary>
@@ -251,7 +242,7 @@ namespace Rhino.Input.Custom
         {
             if (t == null) { if (!_default.HasValue) return null; _number = _default.Value; return GetResult.Number; }
             if (!double.TryParse(t, NumberStyles.Float, CultureInfo.InvariantCulture, out double d) || integer && d != Math.Round(d)) return null;
-            if (_lower.HasValue && (_lowerStrict ? d <= _lower : d < _lower) || _upper.HasValue && (_upperStrict ? d >= _upper : d > _upper))
+            if (_lower.HasValue && (_lowerStrict ? d <= _lower : d < _lower))
             {
                 RhinoApp.WriteLine("The value is out of range.");
                 return null;
@@ -265,7 +256,6 @@ namespace Rhino.Input.Custom
     {
         public void SetDefaultInteger(int defaultValue) => SetDefaultNumber(defaultValue);
         public void SetLowerLimit(int lowerLimit, bool strictlyGreaterThan) => base.SetLowerLimit(lowerLimit, strictlyGreaterThan);
-        public void SetUpperLimit(int upperLimit, bool strictlyLessThan) => base.SetUpperLimit(upperLimit, strictlyLessThan);
         public new int Number() => (int)_number;
         public new GetResult Get() => GetValue(true);
     }
@@ -289,24 +279,16 @@ namespace Rhino.Input.Custom
         private Point3d _point = Point3d.Unset;
         private Point3d _basePoint = Point3d.Unset;
 
-        public event EventHandler<GetPointMouseEventArgs> MouseMove;
-        public event EventHandler<GetPointDrawEventArgs> DynamicDraw;
 
         public void SetBasePoint(Point3d basePoint, bool showDistanceInStatusBar) { _basePoint = basePoint; }
-        public bool TryGetBasePoint(out Point3d basePoint) { basePoint = _basePoint; return basePoint.IsValid; }
         public void DrawLineFromPoint(Point3d startPoint, bool showDistanceInStatusBar) { }
-        public void EnableDrawLineFromPoint(bool drawLineFromPoint) { }
-        public void PermitObjectSnap(bool permit) { }
-        public void PermitOrthoSnap(bool permit) { }
-        public bool Constrain(Line line) => true;
-        public bool Constrain(Plane plane, bool allowElevator) => true;
         public Point3d Point() => _point;
         /// <summary>Typed coordinates snap to nothing.</summary>
         public OsnapModes OsnapEventType => OsnapModes.None;
         public ObjRef PointOnObject() => null;
 
-        protected virtual void OnMouseMove(GetPointMouseEventArgs e) => MouseMove?.Invoke(this, e);
-        protected virtual void OnDynamicDraw(GetPointDrawEventArgs e) => DynamicDraw?.Invoke(this, e);
+        protected virtual void OnMouseMove(GetPointMouseEventArgs e) { }
+        protected virtual void OnDynamicDraw(GetPointDrawEventArgs e) { }
 
         public GetResult Get() => Get(false);
         public GetResult Get(bool onMouseUp) => Prompt(t =>
@@ -332,18 +314,11 @@ namespace Rhino.Input.Custom
         public bool SubObjectSelect { get; set; } = true;
         public bool GroupSelect { get; set; }
         public bool DeselectAllBeforePostSelect { get; set; } = true;
-        public bool OneByOnePostSelect { get; set; }
-        public bool ReferenceObjectSelect { get; set; } = true;
         public void EnablePreSelect(bool enable, bool ignoreUnacceptablePreselectedObjects) { _preSelect = enable; }
-        public void DisablePreSelect() { _preSelect = false; }
-        public void EnableHighlight(bool enable) { }
-        public void EnableClearObjectsOnEntry(bool enable) { }
-        public void EnableUnselectObjectsOnExit(bool enable) { }
         public void SetCustomGeometryFilter(GetObjectGeometryFilter filter) { _custom = filter; }
         public int ObjectCount => _picked.Count;
         public ObjRef Object(int index) => _picked[index];
         public ObjRef[] Objects() => _picked.ToArray();
-        public bool ObjectsWerePreselected { get; private set; }
 
         private bool Accepts(RhinoObject obj)
         {
@@ -369,11 +344,9 @@ namespace Rhino.Input.Custom
                 if (pre.Count >= Math.Max(1, minimumNumber) && (maximumNumber <= 0 || pre.Count <= maximumNumber))
                 {
                     _picked.AddRange(pre.Select(o => new ObjRef(o)));
-                    ObjectsWerePreselected = true;
                     return LastResult = GetResult.Object;
                 }
             }
-            ObjectsWerePreselected = false;
             if (doc != null && DeselectAllBeforePostSelect) doc.Objects.UnselectAll();
             bool single = maximumNumber == 1;
             while (true)

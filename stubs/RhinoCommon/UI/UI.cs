@@ -47,7 +47,6 @@ namespace Rhino.UI
         {
             Registered.Add(new Registration { PlugIn = plugin, PanelType = panelType, Caption = caption, Icon = icon });
         }
-        public static void OpenPanel(Guid panelId) { }
     }
 
     public static class RhinoEtoApp

@@ -169,7 +169,6 @@ namespace Rhino
         }
         internal static void RaiseDeselectAll(RhinoDoc doc, int count) => DeselectAllObjects?.Invoke(doc, new RhinoDeselectAllObjectsEventArgs(doc, count));
         internal static void RaiseLayer(RhinoDoc doc, LayerTableEventType type, int index) => LayerTableEvent?.Invoke(doc, new LayerTableEventArgs(doc, type, index));
-        internal static void RaiseEndOpen(RhinoDoc doc) => EndOpenDocument?.Invoke(doc, new DocumentOpenEventArgs(doc, null));
     }
 }
 

@@ -34,8 +34,7 @@ namespace Rhino.Display
 
     public class DisplayPipeline
     {
-        internal int CurvesDrawn;
-        public void DrawCurve(Curve curve, Color color, int thickness) { if (curve != null) CurvesDrawn++; }
+        public void DrawCurve(Curve curve, Color color, int thickness) { }
         public void DrawCurve(Curve curve, Color color) => DrawCurve(curve, color, 1);
         public void DrawLine(Line line, Color color, int thickness) { }
         public void DrawLine(Line line, Color color) { }
@@ -89,8 +88,8 @@ namespace Rhino.Display
         protected virtual void DrawForeground(DrawEventArgs e) { }
         protected virtual void DrawOverlay(DrawEventArgs e) { }
 
-        /// <summary>One redraw of the enabled conduits; the number of curves drawn is returned.</summary>
-        internal static int RunAll(RhinoDoc doc, RhinoViewport viewport)
+        /// <summary>One redraw of the enabled conduits.</summary>
+        internal static void RunAll(RhinoDoc doc, RhinoViewport viewport)
         {
             var pipeline = new DisplayPipeline { Viewport = viewport };
             foreach (var c in Conduits.ToList())
@@ -100,9 +99,6 @@ namespace Rhino.Display
             {
                 c.PreDrawObjects(e); c.PostDrawObjects(e); c.DrawForeground(e); c.DrawOverlay(e);
             }
-            LastRedrawCurves = pipeline.CurvesDrawn;
-            return pipeline.CurvesDrawn;
         }
-        internal static int LastRedrawCurves;
     }
 }

@@ -122,7 +122,6 @@ namespace Rhino.DocObjects
         public System.Drawing.Color PlotColor { get; set; } = System.Drawing.Color.Black;
         public double PlotWeight { get; set; }
         public bool IsDeleted { get; internal set; }
-        internal bool? PersistentVisibility;
 
         public string FullPath
         {
@@ -132,7 +131,8 @@ namespace Rhino.DocObjects
                 return parent == null ? Name : parent.FullPath + NamePathSeparator + Name;
             }
         }
-        public void SetPersistentVisibility(bool persistentVisibility) { PersistentVisibility = persistentVisibility; }
+        /// <summary>Persistent visibility only matters for sub-layers of hidden parents, which the host never draws.</summary>
+        public void SetPersistentVisibility(bool persistentVisibility) { }
         internal Layer Copy() => (Layer)MemberwiseClone();
     }
 

@@ -56,7 +56,6 @@ namespace Rhino.DocObjects.Tables
         public Guid Add(GeometryBase geometry) => Add(geometry, null, true);
 
         public RhinoObject FindId(Guid id) => id == Guid.Empty ? null : _objects.LastOrDefault(o => o.Id == id && !o.IsDeleted);
-        internal RhinoObject FindAny(Guid id) => _objects.LastOrDefault(o => o.Id == id);
         internal RhinoObject FindSerial(int serial) => _objects.FirstOrDefault(o => o.RuntimeSerialNumber == serial && !o.IsDeleted);
 
         public IEnumerable<RhinoObject> GetObjectList(ObjectEnumeratorSettings settings)

@@ -107,7 +107,6 @@ namespace Rhino.Geometry
         }
         /// <summary>Scale factor of the linear part (uniform transforms only).</summary>
         internal double UniformScale => Math.Pow(Math.Abs(M00 * (M11 * M22 - M12 * M21) - M01 * (M10 * M22 - M12 * M20) + M02 * (M10 * M21 - M11 * M20)), 1.0 / 3.0);
-        internal bool IsMirroring => M00 * (M11 * M22 - M12 * M21) - M01 * (M10 * M22 - M12 * M20) + M02 * (M10 * M21 - M11 * M20) < 0;
 
         public static Transform operator *(Transform a, Transform b)
         {

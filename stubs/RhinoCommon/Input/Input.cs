@@ -271,7 +271,6 @@ namespace Rhino.Input.Custom
     {
         internal GetPointDrawEventArgs(Display.DisplayPipeline display, Point3d p) : base(display, display.Viewport, RhinoDoc.ActiveDoc) { CurrentPoint = p; }
         public Point3d CurrentPoint { get; }
-        public GetPoint Source { get; internal set; }
     }
 
     public class GetPoint : GetBaseClass
@@ -297,7 +296,7 @@ namespace Rhino.Input.Custom
             // The typed point passes through the live-preview hooks as a moving cursor would.
             OnMouseMove(new GetPointMouseEventArgs(p));
             var pipeline = new Display.DisplayPipeline { Viewport = RhinoDoc.ActiveDoc?.Views.ActiveView?.ActiveViewport };
-            OnDynamicDraw(new GetPointDrawEventArgs(pipeline, p) { Source = this });
+            OnDynamicDraw(new GetPointDrawEventArgs(pipeline, p));
             _point = p;
             return GetResult.Point;
         });

@@ -141,9 +141,8 @@ namespace RhinoRebar.Core
                 return null;
 
             var style = doc.DimStyles[index].Duplicate();
-            // CopyFrom also copies the source's name, Id and scale; the write-back below uses
-            // style.Id and the result is looked up by name, so both depend on what CopyFrom
-            // copies.
+            // CopyFrom copies the source's settings, its scale included, but keeps this style's
+            // name and Id, which the write-back below and the lookup by name rely on.
             if (current != null)
                 style.CopyFrom(current);
 

@@ -1,6 +1,7 @@
 // Stand-in for the Rhino program: the host's own commands, only those needed to make input
 // geometry and the edits whose events the plug-in handles. Each raises Command.BeginCommand and
-// EndCommand and changes the document through its tables, which raise the document events.
+// EndCommand, keeps its changes in one undo record and changes the document through its tables,
+// which raise the document events.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -25,6 +26,7 @@ namespace RhinoHost
             ["Delete"] = Delete, ["Explode"] = Explode, ["Ungroup"] = Ungroup,
             ["SelAll"] = SelAll, ["SelNone"] = doc => { doc.Objects.UnselectAll(); return Result.Success; }, ["SelID"] = SelId,
             ["Units"] = Units, ["Layout"] = Layout, ["List"] = List,
+            ["Undo"] = doc => doc.Undo() ? Result.Success : Result.Nothing,
         };
 
         public static bool TryRun(string name, RhinoDoc doc, out Result result)
@@ -32,9 +34,10 @@ namespace RhinoHost
             result = Result.UnknownCommand;
             if (!Table.TryGetValue(name, out var run)) return false;
             string english = Table.Keys.First(k => k.Equals(name, StringComparison.OrdinalIgnoreCase));
+            uint record = doc.BeginUndoRecord(english);
             Command.RaiseBegin(english, doc);
             try { result = run(doc); }
-            finally { Command.RaiseEnd(english, result, doc); }
+            finally { doc.EndUndoRecord(record); Command.RaiseEnd(english, result, doc); }
             return true;
         }
 
@@ -105,7 +108,7 @@ namespace RhinoHost
 
         private static List<RhinoObject> Pick(string verb)
         {
-            var go = new GetObject();
+            var go = new GetObject { GroupSelect = true };
             go.SetCommandPrompt($"Select objects to {verb}");
             if (go.GetMultiple(1, 0) != GetResult.Object) return null;
             return go.Objects().Select(r => r.Object()).ToList();
@@ -119,7 +122,20 @@ namespace RhinoHost
             {
                 if (!GetPoint("Point to " + verb + " to", out var to, from, copy)) return copy ? Result.Success : Result.Cancel;
                 var xf = Rhino.Geometry.Transform.Translation(to - from);
-                foreach (var obj in objects) doc.Objects.Transform(obj.Id, xf, !copy);
+                var newGroups = new Dictionary<int, int>();
+                foreach (var obj in objects)
+                {
+                    if (!copy || obj.Attributes.GroupCount == 0) { doc.Objects.Transform(obj.Id, xf, !copy); continue; }
+                    // The copies of grouped objects go into new groups of their own, one for each original group.
+                    var geometry = obj.Geometry.Duplicate();
+                    geometry.Transform(xf);
+                    var attr = obj.Attributes.Duplicate();
+                    attr.ObjectId = Guid.Empty;
+                    attr.RemoveFromAllGroups();
+                    foreach (int g in obj.Attributes.GetGroupList())
+                        attr.AddToGroup(newGroups.TryGetValue(g, out int n) ? n : newGroups[g] = doc.Groups.Add());
+                    doc.Objects.Add(geometry, attr);
+                }
             } while (copy);
             return Result.Success;
         }

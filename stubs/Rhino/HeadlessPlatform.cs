@@ -74,6 +74,9 @@ namespace RhinoHost
             {
                 string prop = name.Substring(4);
                 if (_interface == typeof(Clipboard.IHandler) && prop == "Text") { HeadlessPlatform.ClipboardText = (string)args[0]; return null; }
+                // A stepper holds its value within its limits, as Eto's platforms do.
+                if (_interface == typeof(NumericStepper.IHandler) && prop == "Value")
+                    args[0] = Math.Clamp((double)args[0], Get("MinValue") as double? ?? double.MinValue, Get("MaxValue") as double? ?? double.MaxValue);
                 _values.TryGetValue(prop, out var old);
                 _values[prop] = args[0];
                 if (!Equals(old, args[0])) RaiseChanged(prop);

@@ -192,45 +192,67 @@ namespace RhinoHost
         /// <summary>
         /// A modal Eto dialog: its title and buttons are printed, then tokens are taken until it
         /// closes. _Enter presses the default button, _Cancel the abort button, a button's text
-        /// presses that button, any other token is typed into the first editable text box.
+        /// presses that button; any other token goes, in layout order, to the next editable
+        /// control that takes it, as a user tabbing through the dialog.
         /// </summary>
         private static void RunModal(Eto.Forms.Dialog dialog, HeadlessHandler handler)
         {
             var buttons = dialog.Children.OfType<Eto.Forms.Button>().Where(b => b.Visible && b.Enabled).Select(b => b.Text).ToList();
             RhinoApp.WriteLine($"Dialog: {dialog.Title} [{string.Join(" | ", buttons)}]");
+            int next = 0;
             while (!handler.Closed)
             {
                 // What the dialog's labels say after each answer is shown, as a screen would.
                 var before = dialog.Children.OfType<Eto.Forms.Label>().ToDictionary(l => l, l => l.Text);
-                Answer(dialog, handler);
+                Answer(dialog, handler, ref next);
                 foreach (var label in dialog.Children.OfType<Eto.Forms.Label>())
                     if (before.TryGetValue(label, out var old) && old != label.Text && !string.IsNullOrWhiteSpace(label.Text))
                         RhinoApp.WriteLine($"{dialog.Title}: {label.Text}");
             }
         }
 
-        private static void Answer(Eto.Forms.Dialog dialog, HeadlessHandler handler)
+        private static void Answer(Eto.Forms.Dialog dialog, HeadlessHandler handler, ref int next)
         {
+            string token = NextToken(dialog.Title, false);
+            if (token == null || token.Equals("_Cancel", StringComparison.OrdinalIgnoreCase))
             {
-                string token = NextToken(dialog.Title, false);
-                if (token == null || token.Equals("_Cancel", StringComparison.OrdinalIgnoreCase))
-                {
-                    dialog.AbortButton?.PerformClick();
-                    if (!handler.Closed) dialog.Close();
-                    return;
-                }
-                if (token.Equals("_Enter", StringComparison.OrdinalIgnoreCase))
-                {
-                    if (dialog.DefaultButton != null) dialog.DefaultButton.PerformClick(); else dialog.Close();
-                    return;
-                }
-                var button = dialog.Children.OfType<Eto.Forms.Button>().FirstOrDefault(b => b.Visible && b.Enabled && string.Equals(b.Text, token, StringComparison.OrdinalIgnoreCase));
-                if (button != null) { button.PerformClick(); return; }
-                var box = dialog.Children.FirstOrDefault(c => c is Eto.Forms.TextBox t && !t.ReadOnly || c is Eto.Forms.TextArea a && !a.ReadOnly);
-                if (box is Eto.Forms.TextBox tb) tb.Text = token;
-                else if (box is Eto.Forms.TextArea ta) ta.Text = token;
-                else RhinoApp.WriteLine($"Nothing in the dialog takes '{token}'.");
+                dialog.AbortButton?.PerformClick();
+                if (!handler.Closed) dialog.Close();
+                return;
             }
+            if (token.Equals("_Enter", StringComparison.OrdinalIgnoreCase))
+            {
+                if (dialog.DefaultButton != null) dialog.DefaultButton.PerformClick(); else dialog.Close();
+                return;
+            }
+            var button = dialog.Children.OfType<Eto.Forms.Button>().FirstOrDefault(b => b.Visible && b.Enabled && string.Equals(b.Text, token, StringComparison.OrdinalIgnoreCase));
+            if (button != null) { button.PerformClick(); return; }
+            var controls = dialog.Children.Where(c => c.Visible && c.Enabled).ToList();
+            for (int k = 0; k < controls.Count; k++)
+            {
+                int at = (next + k) % controls.Count;
+                if (Take(controls[at], token)) { next = at + 1; return; }
+            }
+            RhinoApp.WriteLine($"Nothing in the dialog takes '{token}'.");
+        }
+
+        /// <summary>Gives the token to an editable control that takes it: a text, a number within the stepper's limits, an item's text, on/off.</summary>
+        private static bool Take(Eto.Forms.Control control, string token)
+        {
+            switch (control)
+            {
+                case Eto.Forms.TextBox box when !box.ReadOnly: box.Text = token; return true;
+                case Eto.Forms.TextArea area when !area.ReadOnly: area.Text = token; return true;
+                case Eto.Forms.NumericStepper stepper when !stepper.ReadOnly && double.TryParse(token, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double value):
+                    stepper.Value = value; return true;
+                case Eto.Forms.DropDown list:
+                    int index = list.DataStore?.ToList().FindIndex(item => string.Equals(list.ItemTextBinding.GetValue(item), token, StringComparison.OrdinalIgnoreCase)) ?? -1;
+                    if (index >= 0) list.SelectedIndex = index;
+                    return index >= 0;
+                case Eto.Forms.CheckBox check when token.Equals("on", StringComparison.OrdinalIgnoreCase) || token.Equals("off", StringComparison.OrdinalIgnoreCase):
+                    check.Checked = token.Equals("on", StringComparison.OrdinalIgnoreCase); return true;
+            }
+            return false;
         }
     }
 }

@@ -135,7 +135,8 @@ namespace Rhino
 
         internal void RecordUndo(Action undo)
         {
-            if (!UndoActive) _undoActions.Add((_openRecord != 0 ? _openRecord : ++_undoSerial, undo));
+            // As in Rhino, only changes made while a command runs or an undo record is open can be undone.
+            if (!UndoActive && _openRecord != 0) _undoActions.Add((_openRecord, undo));
         }
 
         /// <summary>Undoes the last undo record: every change made in it, newest first.</summary>

@@ -20,8 +20,10 @@ public class AnnotationCommandTests
     [Fact]
     public void MultiRebarDimensionsADistributionAndRefusesPlainCurves()
     {
-        string output = Host.Run(Stirrup + "-_rrMultiRebar #1\n-_rrMultiRebar #2 0,-200 500,-300 0,-400 600,-500\n_List\n");
+        // The bar is picked with a click on its bottom leg, where the tag's arrow then points.
+        string output = Host.Run(Stirrup + "-_rrMultiRebar #1\n-_rrMultiRebar 150,35 0,-200 500,-300 0,-400 600,-500\n_List\n");
         Assert.Contains("Selected curve does not have RhinoRebar metadata.", output);
+        Assert.Contains("data RhinoRebar_DistData ArrowParam=0.198", output);
         var objects = Host.Objects(output);
         Assert.Contains(" dimension ", objects[3].Line);
         Assert.Contains(" dimension ", objects[4].Line);
@@ -71,10 +73,12 @@ public class AnnotationCommandTests
     [Fact]
     public void SetScaleRestylesAnnotationsAndRefusesWhatIsNotAScale()
     {
-        string output = Host.Run(Stirrup + "-_rrTag #2 400,600\n_SelNone\n-_rrSetScale #3 _Enter abc\n_SelNone\n-_rrSetScale #3 _Enter 1:33\n_SelNone\n-_rrSetScale #3 _Enter 50\n");
+        string output = Host.Run(Stirrup + "-_rrTag #2 400,600\n_SelNone\n-_rrMultiRebar #2 0,-200 500,-300 0,-400 600,-500\n_SelNone\n" +
+            "-_rrSetScale #3 _Enter abc\n_SelNone\n-_rrSetScale #3 _Enter 1:33\n_SelNone\n-_rrSetScale #4 _Enter 50\n");
         Assert.Contains("RhinoRebar: \"abc\" is not a scale. Type it as 1:20, 1:33 or 50.", output);
         Assert.Contains("set 1 annotation(s), 0 pull-out sketch(es) and 0 schedule table(s) to \"RhinoRebar 1:33\".", output);
-        Assert.Contains("set 1 annotation(s), 0 pull-out sketch(es) and 0 schedule table(s) to \"RhinoRebar 1:50\".", output);
+        // One dimension picked takes its whole multi-rebar annotation: two dimensions and the tag.
+        Assert.Contains("set 3 annotation(s), 0 pull-out sketch(es) and 0 schedule table(s) to \"RhinoRebar 1:50\".", output);
     }
 
     [Fact]

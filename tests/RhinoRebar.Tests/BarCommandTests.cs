@@ -12,7 +12,8 @@ public class BarCommandTests
         string output = Host.Run(
             "_Rectangle 0,0 300,500\n_Circle 1000,0 200\n" +
             "-_rrStirrup #1 Hooks=Hook90 290,490 PickDistributionLength 0,0 1500,0\n" +
-            "-_rrStirrup #2 Diameter=12 Cover=25 1200,0 3\n_SelNone\n-_rrStirrup #3\n_List\n");
+            "-_rrStirrup #2 Diameter=12 Cover=25 1200,0 3\n_SelNone\n-_rrStirrup #3\n" +
+            "_Rectangle 2000,0 2100,100\n-_rrStirrup #5 Cover=60 2005,5 1\n_List\n");
         var objects = Host.Objects(output);
 
         var stirrup = objects[3];
@@ -31,6 +32,9 @@ public class BarCommandTests
         Assert.Contains("Hoop hooks at 0°.", output);
         // A bar outline is closed but has bends, not corners.
         Assert.Contains("Stirrups need a circle or a closed polyline boundary", output);
+        // Cover and half the bar take more than half the 100 mm section.
+        Assert.Contains("Inward offset failed (cover + phi/2 too large for the section?).", output);
+        Assert.False(objects.ContainsKey(6));
     }
 
     [Fact]

@@ -66,9 +66,13 @@ public class EditingTests
     {
         string output = Host.Run(
             "-_rrStraightBar 0,0 1000,0 Diameter=16 _Enter 2\n_SelNone\n-_rrStraightBar 0,500 1000,500 Diameter=12 _Enter 2\n_SelNone\n" +
-            "-_rrStraightBar 0,800 1000,800 Diameter=10 _Enter 2\n_SelNone\n-_rrRenumber _Enter\n-_rrRenumber _Enter\n_List\n");
-        var objects = Host.Objects(output);
-        Assert.Equal(new[] { "3", "2", "1" }, new[] { objects[2]["Mark"], objects[4]["Mark"], objects[6]["Mark"] });
+            "-_rrStraightBar 0,800 1000,800 Diameter=10 _Enter 2\n_SelNone\n-_rrRenumber _Enter\n-_rrRenumber _Enter\n_List\n" +
+            "-_rrRenumber Default 10 \"Biggest to smallest\" _Enter\n_List\n");
+        string[] Marks(Dictionary<int, Host.Listed> objects) => new[] { objects[2]["Mark"], objects[4]["Mark"], objects[6]["Mark"] };
+        int last = output.LastIndexOf("Command: -_rrRenumber");
+        Assert.Equal(new[] { "3", "2", "1" }, Marks(Host.Objects(output[..last])));
+        // The dialog's start number and diameter order, typed as a user tabs through it.
+        Assert.Equal(new[] { "10", "11", "12" }, Marks(Host.Objects(output[last..])));
         Assert.Contains("RhinoRebar: marks in 'Default' are already in order.", output);
     }
 }
@@ -92,8 +96,12 @@ public class DocumentEventTests
     [Fact]
     public void CopiesBecomeBarsOfTheirOwnAndTakeTheirAnnotations()
     {
-        string output = Host.Run(Stirrup + "_SelNone\n-_rrPullOut #2 1000,0\n_SelNone\n_Copy #2 #3 #4 _Enter 0,0 2000,0 _Enter\n_List\n");
+        string output = Host.Run(Stirrup + "_SelNone\n-_rrMultiRebar #2 0,-200 500,-300 0,-400 600,-500\n_SelNone\n-_rrPullOut #2 1000,0\n_SelNone\n" +
+            "_Copy #2 #3 #4 #7 _Enter 0,0 2000,0 _Enter\n_SelNone\n-_rrEdit #2 DistributionLength 0,0 1500,0\n_SelNone\n_List\n");
         var objects = Host.Objects(output);
+        // The copied multi-rebar annotation is a group of its own, so the original's follows the original.
+        Assert.Contains("text=\"[1] 11 Ø10/150\"", objects[6].Line);
+        Assert.Equal(2, objects.Values.Count(o => o.Line.Contains("text=\"[1] 5 Ø10/150\"")));
         var copy = objects.Values.Where(o => o.Data.ContainsKey("ShapeType")).Last();
         Assert.NotEqual(objects[2]["RebarGroupId"], copy["RebarGroupId"]);
         Assert.Contains("RhinoRebar: copied bar [1] is now a separate rebar.", output);

@@ -87,16 +87,31 @@ public class PanelTests
         int a = StraightBar(3000), b = StraightBar(3200, 3);
         Run($"_SelID #{a}\n_SelID #{b}\n");
         Assert.Equal("Quantity (varies):", Label("Quantity").Text);
-        Field<NumericStepper>("Diameter").Value = 20;
-        Assert.Equal((20, 20), (Bar(a).Diameter, Bar(b).Diameter));
-        RhinoDoc.ActiveDoc.Undo();
-        Assert.NotEqual(20, Bar(a).Diameter);
-        Assert.NotEqual(20, Bar(b).Diameter);
+        Field<NumericStepper>("Spacing").Value = 200;
+        Assert.Equal((200.0, 200.0), (Bar(a).Spacing, Bar(b).Spacing));
+        Run("_Undo\n");
+        Assert.Equal(Bar(a).Spacing, Field<NumericStepper>("Spacing").Value);
+        // The next edit keeps the restored spacing; a diameter below the stepper's minimum stays at 6.
+        Field<NumericStepper>("Diameter").Value = 3;
+        Assert.Equal((6, 6), (Bar(a).Diameter, Bar(b).Diameter));
+        Assert.Equal((Bar(a).Spacing, Bar(a).Spacing), (Field<NumericStepper>("Spacing").Value, Bar(b).Spacing));
+        Assert.NotEqual(200, Bar(b).Spacing);
 
         // An empty partition (shown for mixed values) is not written to every bar.
         Field<ComboBox>("Partition").Text = "";
         Assert.Equal("Default", Bar(a).Partition);
         Run("_SelNone\n");
+    }
+
+    [Fact]
+    public void ScaleStyleHoldsTheScaledSettingsAndLeavesDefaultAlone()
+    {
+        int bar = StraightBar(6000);
+        int tag = Run($"-_rrTag #{bar} 500,6500\n_SelNone\n").Last();
+        Run($"-_rrSetScale #{tag} _Enter 40\n_SelNone\n");
+        var styles = RhinoDoc.ActiveDoc.DimStyles;
+        Assert.Equal((40.0, 2.5), (styles.FindName("RhinoRebar 1:40").DimensionScale, styles.FindName("RhinoRebar 1:40").TextHeight));
+        Assert.Equal((1.0, 1.0), (styles.FindName("Default").DimensionScale, styles.FindName("Default").TextHeight));
     }
 
     [Fact]

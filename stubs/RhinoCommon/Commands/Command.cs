@@ -24,13 +24,14 @@ namespace Rhino.Commands
         public Guid Id { get; } = Guid.NewGuid();
         protected abstract Result RunCommand(RhinoDoc doc, RunMode mode);
 
-        /// <summary>Runs a command as Rhino does, with its begin and end events.</summary>
+        /// <summary>Runs a command as Rhino does, with its begin and end events and its changes in one undo record.</summary>
         internal Result Run(RhinoDoc doc, RunMode mode)
         {
+            uint record = doc.BeginUndoRecord(EnglishName);
             RaiseBegin(EnglishName, doc);
             Result r = Result.Failure;
             try { r = RunCommand(doc, mode); }
-            finally { RaiseEnd(EnglishName, r, doc); }
+            finally { doc.EndUndoRecord(record); RaiseEnd(EnglishName, r, doc); }
             return r;
         }
 

@@ -177,16 +177,11 @@ namespace Rhino.DocObjects
 
         public DimensionStyle Duplicate() => (DimensionStyle)MemberwiseClone();
 
-        /// <summary>Copies every setting of the other style, its name and id included.</summary>
+        /// <summary>Copies every setting of the other style without changing this style's name, id or index.</summary>
         public void CopyFrom(DimensionStyle source)
         {
-            int index = Index;
-            foreach (var p in typeof(DimensionStyle).GetProperties().Where(p => p.CanWrite || p.Name == nameof(Id)))
-            {
-                var setter = p.GetSetMethod(true);
-                setter?.Invoke(this, new[] { p.GetValue(source) });
-            }
-            Index = index;
+            foreach (var p in typeof(DimensionStyle).GetProperties().Where(p => p.CanWrite && p.GetSetMethod() != null && p.Name != nameof(Name)))
+                p.SetValue(this, p.GetValue(source));
         }
 
         /// <summary>Multiplies every length setting by the factor.</summary>

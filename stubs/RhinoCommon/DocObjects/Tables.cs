@@ -39,6 +39,7 @@ namespace Rhino.DocObjects.Tables
             var geom = geometry.Duplicate();
             var obj = new RhinoObject(_doc, geom, attr) { RuntimeSerialNumber = ++_serial };
             _objects.Add(obj);
+            _doc.RecordUndo(() => { obj.IsDeleted = true; obj.Selected = false; RhinoDoc.RaiseDelete(obj); });
             RhinoApp.ObjectAdded?.Invoke(obj);
             if (raise) RhinoDoc.RaiseAdd(obj);
             return obj.Id;
@@ -114,7 +115,15 @@ namespace Rhino.DocObjects.Tables
             int at = _objects.IndexOf(old);
             _objects[at] = obj;
             old.IsDeleted = true;
-            _doc.RecordUndo(() => { int i = _objects.IndexOf(obj); if (i >= 0) { _objects[i] = old; old.IsDeleted = false; } });
+            _doc.RecordUndo(() =>
+            {
+                int i = _objects.IndexOf(obj);
+                if (i < 0) return;
+                _objects[i] = old; old.IsDeleted = false; old.Selected = obj.Selected; obj.IsDeleted = true;
+                RhinoDoc.RaiseReplace(obj, old);
+                RhinoDoc.RaiseDelete(obj);
+                RhinoDoc.RaiseAdd(old);
+            });
             RhinoDoc.RaiseReplace(old, obj);
             RhinoDoc.RaiseDelete(old);
             RhinoDoc.RaiseAdd(obj);
@@ -135,7 +144,7 @@ namespace Rhino.DocObjects.Tables
             var attr = newAttributes.Duplicate();
             attr.ObjectId = obj.Id;
             obj.Attributes = attr;
-            _doc.RecordUndo(() => obj.Attributes = oldAttr);
+            _doc.RecordUndo(() => { obj.Attributes = oldAttr; RhinoDoc.RaiseModifyAttributes(obj, attr, oldAttr); });
             RhinoDoc.RaiseModifyAttributes(obj, oldAttr, attr);
             return true;
         }

@@ -455,15 +455,39 @@ namespace Rhino.Geometry
         /// <summary>
         /// Offset in a plane: each line moves sideways, each arc changes radius; neighbouring
         /// pieces are met at their intersection (sharp corners). A positive distance goes to the
-        /// left of the travel direction seen from the plane normal.
+        /// left of the travel direction seen from the plane normal. On a closed curve a line that
+        /// the offset turns over is left out and its neighbours are met again; when fewer than
+        /// three pieces are left there is no offset curve.
         /// </summary>
         public Curve[] Offset(Plane plane, double distance, double tolerance, CurveOffsetCornerStyle cornerStyle)
         {
-            if (Segs.Count == 0) return null;
+            var src = Segs.ToList();
+            while (true)
+            {
+                var off = OffsetPieces(src, plane, distance, tolerance, out List<int> from);
+                if (off == null) return null;
+                var turned = Enumerable.Range(0, off.Count).Where(i => from[i] >= 0 && (off[i].B - off[i].A) * (src[from[i]].B - src[from[i]].A) < 0).Select(i => src[from[i]]).ToList();
+                if (!IsClosed || turned.Count == 0)
+                {
+                    off = off.Where(s => s.IsArc || s.Length > RhinoMath.ZeroTolerance).ToList();
+                    var result = FromSegs(off);
+                    return result == null ? null : new[] { result };
+                }
+                src = src.Except(turned).ToList();
+                if (src.Count < 3) return null;
+            }
+        }
+
+        /// <summary>The offset pieces of the source segments, and for each the index of its source line (-1 for an arc or a bridge).</summary>
+        private List<Seg> OffsetPieces(List<Seg> src, Plane plane, double distance, double tolerance, out List<int> from)
+        {
             Vector3d n = plane.ZAxis;
             var off = new List<Seg>();
-            foreach (var s in Segs)
+            from = new List<int>();
+            for (int i = 0; i < src.Count; i++)
             {
+                var s = src[i];
+                from.Add(s.IsArc ? -1 : i);
                 if (!s.IsArc)
                 {
                     Vector3d left = Vector3d.CrossProduct(n, s.B - s.A);
@@ -499,12 +523,11 @@ namespace Rhino.Geometry
                 {
                     // Pieces that cannot meet at a point are bridged by a straight piece.
                     off.Insert(j + 1, Seg.Line(a.B, b.A));
+                    from.Insert(j + 1, -1);
                     count++; joins++; j++;
                 }
             }
-            if (off.Any(s => !s.IsArc && s.Length <= RhinoMath.ZeroTolerance)) off = off.Where(s => s.IsArc || s.Length > RhinoMath.ZeroTolerance).ToList();
-            var result = FromSegs(off);
-            return result == null ? null : new[] { result };
+            return off;
         }
 
         public Curve[] Offset(Point3d directionPoint, Vector3d normal, double distance, double tolerance, double angleTolerance,

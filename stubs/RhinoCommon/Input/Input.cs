@@ -1,5 +1,6 @@
 // Stand-in for RhinoCommon (Rhino's API): command-line getters. Each prompt takes the next typed
-// token from the host: a point, a number, a string, an object reference, an option name or
+// token from the host: a point, a number, a string, an object reference (an id, #N, or a point
+// that picks the nearest object as a click does), an option name or
 // Name=value, _Enter (Nothing) or _Cancel (Escape); at the end of input a prompt answers Escape.
 using System;
 using System.Collections.Generic;
@@ -354,9 +355,19 @@ namespace Rhino.Input.Custom
                 var r = Prompt(t =>
                 {
                     var obj = FindObject(doc, t);
+                    Point3d at = Point3d.Unset;
+                    if (obj == null && doc != null && Point3d.TryParse(t, out at))
+                    {
+                        obj = Nearest(doc, at);
+                        if (obj == null) { RhinoApp.WriteLine("No object there to select."); return GetResult.Miss; }
+                    }
                     if (obj == null) return null;
                     if (!Accepts(obj)) { RhinoApp.WriteLine("That object cannot be selected here."); return GetResult.Miss; }
-                    _picked.Add(new ObjRef(obj));
+                    // With GroupSelect a pick takes the whole group, as a click does.
+                    var groups = GroupSelect ? obj.Attributes.GetGroupList() ?? Array.Empty<int>() : Array.Empty<int>();
+                    var members = doc.Objects.Where(o => o != obj && Accepts(o) && groups.Intersect(o.Attributes.GetGroupList() ?? Array.Empty<int>()).Any());
+                    foreach (var o in members.Prepend(obj).Where(o => !_picked.Any(p => p.ObjectId == o.Id)))
+                        _picked.Add(new ObjRef(o, o == obj ? at : Point3d.Unset));
                     return GetResult.Object;
                 }, !single && canFinish);
                 if (r == GetResult.Miss) continue;
@@ -366,6 +377,22 @@ namespace Rhino.Input.Custom
                 _picked.Clear();
                 return r;
             }
+        }
+
+        /// <summary>A typed point picks as a click does: the selectable object passing nearest it, within 50 mm.</summary>
+        private RhinoObject Nearest(RhinoDoc doc, Point3d point)
+        {
+            double pickDistance = 50 * RhinoMath.UnitScale(UnitSystem.Millimeters, doc.ModelUnitSystem);
+            return doc.Objects.GetObjectList(new ObjectEnumeratorSettings()).Where(Accepts)
+                .Select(o => (o, d: Distance(o.Geometry, point))).Where(x => x.d <= pickDistance)
+                .OrderBy(x => x.d).Select(x => x.o).FirstOrDefault();
+        }
+
+        private static double Distance(GeometryBase geometry, Point3d p)
+        {
+            if (geometry is Curve c) return c.ClosestPoint(p, out double t) ? c.PointAt(t).DistanceTo(p) : double.MaxValue;
+            var b = geometry.GetBoundingBox(true);
+            return new Point3d(Math.Clamp(p.X, b.Min.X, b.Max.X), Math.Clamp(p.Y, b.Min.Y, b.Max.Y), Math.Clamp(p.Z, b.Min.Z, b.Max.Z)).DistanceTo(p);
         }
 
         /// <summary>An object reference typed as its id or as #N, the number the host printed.</summary>

@@ -34,10 +34,7 @@ namespace RhinoHost
             result = Result.UnknownCommand;
             if (!Table.TryGetValue(name, out var run)) return false;
             string english = Table.Keys.First(k => k.Equals(name, StringComparison.OrdinalIgnoreCase));
-            uint record = doc.BeginUndoRecord(english);
-            Command.RaiseBegin(english, doc);
-            try { result = run(doc); }
-            finally { doc.EndUndoRecord(record); Command.RaiseEnd(english, result, doc); }
+            result = Command.Run(english, doc, () => run(doc));
             return true;
         }
 

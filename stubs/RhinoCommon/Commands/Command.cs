@@ -24,18 +24,17 @@ namespace Rhino.Commands
         public Guid Id { get; } = Guid.NewGuid();
         protected abstract Result RunCommand(RhinoDoc doc, RunMode mode);
 
-        /// <summary>Runs a command as Rhino does, with its begin and end events and its changes in one undo record.</summary>
-        internal Result Run(RhinoDoc doc, RunMode mode)
+        internal Result Run(RhinoDoc doc, RunMode mode) => Run(EnglishName, doc, () => RunCommand(doc, mode));
+
+        /// <summary>Runs a command's body as Rhino does, with its begin and end events and its changes in one undo record.</summary>
+        internal static Result Run(string englishName, RhinoDoc doc, Func<Result> body)
         {
-            uint record = doc.BeginUndoRecord(EnglishName);
-            RaiseBegin(EnglishName, doc);
+            uint record = doc.BeginUndoRecord(englishName);
+            BeginCommand?.Invoke(null, new CommandEventArgs(englishName, Result.Nothing, doc));
             Result r = Result.Failure;
-            try { r = RunCommand(doc, mode); }
-            finally { doc.EndUndoRecord(record); RaiseEnd(EnglishName, r, doc); }
+            try { r = body(); }
+            finally { doc.EndUndoRecord(record); EndCommand?.Invoke(null, new CommandEventArgs(englishName, r, doc)); }
             return r;
         }
-
-        internal static void RaiseBegin(string name, RhinoDoc doc) => BeginCommand?.Invoke(null, new CommandEventArgs(name, Result.Nothing, doc));
-        internal static void RaiseEnd(string name, Result result, RhinoDoc doc) => EndCommand?.Invoke(null, new CommandEventArgs(name, result, doc));
     }
 }

@@ -364,8 +364,9 @@ namespace Rhino.Input.Custom
                     if (obj == null) return null;
                     if (!Accepts(obj)) { RhinoApp.WriteLine("That object cannot be selected here."); return GetResult.Miss; }
                     // With GroupSelect a pick takes the whole group, as a click does.
-                    var groups = GroupSelect ? obj.Attributes.GetGroupList() ?? Array.Empty<int>() : Array.Empty<int>();
-                    var members = doc.Objects.Where(o => o != obj && Accepts(o) && groups.Intersect(o.Attributes.GetGroupList() ?? Array.Empty<int>()).Any());
+                    var groups = GroupSelect ? obj.Attributes.GetGroupList() : null;
+                    var members = groups == null ? Enumerable.Empty<RhinoObject>()
+                        : doc.Objects.Where(o => o != obj && groups.Intersect(o.Attributes.GetGroupList() ?? Array.Empty<int>()).Any() && Accepts(o));
                     foreach (var o in members.Prepend(obj).Where(o => !_picked.Any(p => p.ObjectId == o.Id)))
                         _picked.Add(new ObjRef(o, o == obj ? at : Point3d.Unset));
                     return GetResult.Object;

@@ -257,6 +257,7 @@ namespace RhinoRebar.Commands
                         continue;
                     }
 
+                    if (r == GetResult.Point && hostCurve == null) continue;
                     if (r == GetResult.Point && hostCurve != null)
                     {
                         Point3d pt = getHook.Point();
@@ -300,6 +301,8 @@ namespace RhinoRebar.Commands
                         LongitudinalHostBinder.BindClickedPoints(doc, p1, p2, meta);
                     }
                 }
+                else if (r != GetResult.Nothing)
+                    return getShift.CommandResult();
             }
             else
             {
@@ -377,8 +380,9 @@ namespace RhinoRebar.Commands
             }
 
             // Rebakes after every path, including Enter with no change, which rebuilds the bar as
-            // it is.
-            RebarUpdater.UpdateRebarObject(doc, meta, recordUndo: true);
+            // it is; a bar that cannot be rebuilt fails the command.
+            if (!RebarUpdater.UpdateRebarObject(doc, meta, recordUndo: true))
+                return Result.Failure;
 
             return Result.Success;
         }

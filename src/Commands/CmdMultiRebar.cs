@@ -141,7 +141,8 @@ namespace RhinoRebar.Commands
 
             layout.Landing = getTag.Point();
 
-            // Track the bar ends if the distribution still spans them.
+            // Ends picked by hand do not follow the bars, so the arrow keeps its distance along
+            // from the bar centre; a chain drawn from the bars follows their ends instead.
             if (!layout.FromBars)
             {
                 // Computed after the tag is placed so the arrow parameter is final; BarAlong is

@@ -340,7 +340,7 @@ public class CmdRebarSchedule : LicensedCommand
 
         // Old objects are deleted only after the rows and anchor are computed from them; the new
         // table gets a fresh id and group, so the returned key differs from the old one.
-        foreach (RhinoObject obj in objects) doc.Objects.Delete(obj, true);
+        foreach (RhinoObject obj in objects) doc.Objects.Delete(obj, true, true);
 
         string key = Guid.NewGuid().ToString();
         int scheduleGroup = DrawScheduleTable(doc, topLeft, partition, rows, mmScale, pageViewport, key);

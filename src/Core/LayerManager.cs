@@ -233,7 +233,7 @@ namespace RhinoRebar.Core
         {
             // Only a top-level layer with exactly this path is reused as parent.
             int index = doc.Layers.FindByFullPath(ParentLayer, -1);
-            if (index < 0)
+            if (index < 0 || doc.Layers[index].IsDeleted)
             {
                 index = doc.Layers.Add(new Rhino.DocObjects.Layer { Name = ParentLayer });
             }
@@ -246,8 +246,8 @@ namespace RhinoRebar.Core
         {
             int index = doc.Layers.FindByFullPath(FullPath(spec.Name), -1);
             // An existing layer is returned as is; its colours and weights are left to
-            // UpdatePlotStyles.
-            if (index >= 0)
+            // UpdatePlotStyles. A deleted one is replaced by a new layer.
+            if (index >= 0 && !doc.Layers[index].IsDeleted)
             {
                 return index;
             }

@@ -138,7 +138,7 @@ namespace RhinoRebar.Core
 
         /// <summary>
         /// Reads the current start and end points of an already bound host curve and updates the metadata coordinates.
-        /// Returns false if not bound / host missing — old endpoints are preserved.
+        /// Returns false if not bound / host missing / bound segment gone — old endpoints are preserved.
         /// </summary>
         public static bool TryGetUpdatedPoints(RhinoDoc doc, RebarMetadata meta, out Point3d newPt1, out Point3d newPt2)
         {
@@ -152,11 +152,11 @@ namespace RhinoRebar.Core
             if (crv == null) return false;
 
             // Prefer the recorded segment and reevaluate the same normalized parameters on it.
-            // Without a valid recorded segment, fall back to the whole curve.
+            // Without a recorded segment, the parameters are read on the whole curve.
             var segments = crv.DuplicateSegments();
             Curve readTarget;
             // A segment index beyond the current segment count, after the host lost segments,
-            // falls back to the whole curve.
+            // gives false: the parameters belong to a segment that is gone.
             if (meta.HostSegmentIndex >= 0 && segments != null && meta.HostSegmentIndex < segments.Length)
             {
                 var segment = DuplicateWithNormalizedDomain(segments[meta.HostSegmentIndex]);
@@ -168,6 +168,7 @@ namespace RhinoRebar.Core
                 meta.EndPoint = newPt2;
                 return true;
             }
+            if (meta.HostSegmentIndex >= 0) return false;
             // The stored parameters are relative to a [0,1] domain.
             readTarget = DuplicateWithNormalizedDomain(crv);
 

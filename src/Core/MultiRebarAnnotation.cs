@@ -1004,7 +1004,7 @@ namespace RhinoRebar.Core
 
             // Without a leader only the dimensions are redrawn.
             if (!(parts.LeaderObject?.Geometry is Leader leader)) return;
-            var replacement = WithTagText(leader, meta.FormatTagText(), Point3d.Unset);
+            var replacement = WithTagText(leader, meta.FormatTagText(), layout.ArrowPoint);
             if (replacement == null) return;
 
             SetAssociation(replacement, meta.RebarGroupId, annotationId, layout, barStart, barEnd, -1);

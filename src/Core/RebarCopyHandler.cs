@@ -167,6 +167,11 @@ namespace RhinoRebar.Core
         private static bool TryGetDelta(List<RhinoObject> originals, List<RhinoObject> copies, out Vector3d delta)
         {
             delta = Vector3d.Zero;
+            // A copy still carries its original's id under ObjectIdKey, so it is measured against
+            // that original alone: the bars of a part copy, or of several copies, do not pair up.
+            Guid.TryParse(copies[0].Attributes.GetUserString(ObjectIdKey), out var originalId);
+            var original = originals.FirstOrDefault(o => o.Id == originalId);
+            if (original != null) { originals = new List<RhinoObject> { original }; copies = new List<RhinoObject> { copies[0] }; }
             var origBox = BoundingBox.Empty;
             var copyBox = BoundingBox.Empty;
             foreach (var o in originals) origBox.Union(o.Geometry.GetBoundingBox(true));

@@ -134,8 +134,9 @@ namespace RhinoRebar.Core
                 axis = offset[0];
             }
 
-            // On a closed axis DivideByCount gives count points with none doubled at the seam.
-            var dividedPts = axis.DivideByCount(count, true);
+            // On a closed axis DivideByCount gives count points with none doubled at the seam; an
+            // open axis holds count points, ends included, in count - 1 segments.
+            var dividedPts = axis.DivideByCount(axis.IsClosed ? count : count - 1, true);
             if (dividedPts == null)
                 throw new InvalidOperationException("Could not divide the section into " + count + " bars.");
             var result = new RebarShapeResult { Centerline = axis };

@@ -578,7 +578,8 @@ namespace RhinoRebar.Core
             };
             Dictionary<Point3d, PullOutSketchParts> sketchGroups = new Dictionary<Point3d, PullOutSketchParts>();
 
-            foreach (RhinoObject obj in doc.Objects.GetObjectList(settings))
+            // A snapshot is walked, since replacing a leader changes the document's object list.
+            foreach (RhinoObject obj in doc.Objects.GetObjectList(settings).ToList())
             {
                 if (obj.Geometry is Leader leader &&
                     RebarMetadata.TryGetTagAssociation(leader, out Guid tagGroupId) &&

@@ -91,6 +91,11 @@ public class DocumentEventTests
         Assert.Contains("box=30,1030..270,1470", objects[2].Line);
         Assert.Contains("You are trying to modify the geometry of stirrup [1] directly. The change was undone.", output);
         Assert.Contains("box=0,3095..1005,4100", objects[5].Line);
+
+        // Bars bound to a segment the host no longer has keep their points.
+        output = Host.Run("_Rectangle 0,0 300,500\n_Circle 1000,0 200\n-_rrStirrup #1 10,10 5\n_SelNone\n" +
+            "-_rrLongitudinal 40,100 40,400\n_SelNone\n-_rrEdit #3 RePickHost #2\n_SelNone\n_List\n");
+        Assert.Equal("40,100,0", Host.Objects(output)[4]["StartPoint"]);
     }
 
     [Fact]
@@ -108,6 +113,10 @@ public class DocumentEventTests
         Assert.Contains($"TargetRebarGroupId={copy["RebarGroupId"]}", output);
         // The copied sketch keeps the bar length its scale is read from.
         Assert.Equal(2, output.Split("data RhinoRebar_SketchData BarLength=1488.496").Length - 1);
+
+        // A copy of one bar of four moves its group's points by its own offset.
+        output = Host.Run("_Rectangle 0,0 300,500\n-_rrLongitudinal 0,0 300,0\n_SelNone\n_SelID #3\n_Copy 0,0 0,1000 _Enter\n_SelNone\n_List\n");
+        Assert.Equal("0,1000,0", Host.Objects(output)[6]["StartPoint"]);
     }
 
     [Fact]

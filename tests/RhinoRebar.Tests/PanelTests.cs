@@ -115,6 +115,17 @@ public class PanelTests
     }
 
     [Fact]
+    public void MultiRebarTagPointsAtTheRedrawnChain()
+    {
+        var bars = Run("_SelNone\n_Rectangle 0,8000 300,8500\n-_rrLongitudinal 0,8000 300,8000\n_SelNone\n");
+        var parts = Run($"-_rrMultiRebar #{bars[1]} 150,7800 400,7700\n_SelNone\n");
+        Run($"_Move #{bars[0]} _Enter 0,0 0,100\n_SelNone\n");
+        // The chain was drawn at y 7800 from the bars and moved up with them; the tag's arrow stays at its start.
+        var leader = (Rhino.Geometry.Leader)RhinoDoc.ActiveDoc.Objects.First(o => o.RuntimeSerialNumber == parts[1]).Geometry;
+        Assert.Equal(new Rhino.Geometry.Point3d(0, 7900, 0), leader.Points3D[0]);
+    }
+
+    [Fact]
     public void ManyBarEditsLeaveLinkedDrawingsToTheirMaster()
     {
         int master = StraightBar(4000), drawing = StraightBar(4200);

@@ -84,6 +84,8 @@ namespace Rhino.DocObjects.Tables
         public IEnumerable<RhinoObject> GetSelectedObjects(bool includeLights, bool includeGrips) => _objects.Where(o => !o.IsDeleted && o.Selected).ToList();
 
         public bool Delete(RhinoObject obj, bool quiet) => obj != null && Delete(obj.Id, quiet);
+        // Objects are never locked here, so ignoring modes deletes what the plain call does.
+        public bool Delete(RhinoObject obj, bool quiet, bool ignoreModes) => Delete(obj, quiet);
         public bool Delete(Guid objectId, bool quiet)
         {
             var obj = FindId(objectId);

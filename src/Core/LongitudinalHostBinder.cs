@@ -155,8 +155,6 @@ namespace RhinoRebar.Core
             // Without a recorded segment, the parameters are read on the whole curve.
             var segments = crv.DuplicateSegments();
             Curve readTarget;
-            // A segment index beyond the current segment count, after the host lost segments,
-            // gives false: the parameters belong to a segment that is gone.
             if (meta.HostSegmentIndex >= 0 && segments != null && meta.HostSegmentIndex < segments.Length)
             {
                 var segment = DuplicateWithNormalizedDomain(segments[meta.HostSegmentIndex]);
@@ -168,6 +166,8 @@ namespace RhinoRebar.Core
                 meta.EndPoint = newPt2;
                 return true;
             }
+            // A segment index beyond the current segment count, after the host lost segments,
+            // gives false: the parameters belong to a segment that is gone.
             if (meta.HostSegmentIndex >= 0) return false;
             // The stored parameters are relative to a [0,1] domain.
             readTarget = DuplicateWithNormalizedDomain(crv);

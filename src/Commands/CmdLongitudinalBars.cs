@@ -136,12 +136,12 @@ public class CmdLongitudinalBars : LicensedCommand
             var idx = ge.OptionIndex();
             if (idx == optFlipIdx)
             {
-                // Flip swaps sides 1 and 2; a bar set at 0 (along the line) becomes side 2.
-                meta.PlacementSide = meta.PlacementSide == 1 ? 2 : 1;
+                // Flip swaps the left and right sides; a bar set along the line goes to the left side.
+                meta.PlacementSide = meta.PlacementSide == (int)PlacementMode.LeftOrInside ? (int)PlacementMode.RightOrOutside : (int)PlacementMode.LeftOrInside;
             }
             else if (idx == optAlongIdx)
             {
-                meta.PlacementSide = 0;
+                meta.PlacementSide = (int)PlacementMode.AlongLine;
             }
         } while (true);
 
@@ -252,7 +252,7 @@ public class CmdLongitudinalBars : LicensedCommand
 
         var meta = RhinoRebarPlugin.Instance.CreateMetadataFromDefaults(doc, RebarShapeType.CircularBars);
         meta.HostCurveId = objRef.ObjectId;
-        meta.PlacementSide = 1;
+        meta.PlacementSide = (int)PlacementMode.LeftOrInside;
         // Fewer than 2 bars around a section falls back to 8.
         if (meta.Quantity < 2)
         {
@@ -318,15 +318,15 @@ public class CmdLongitudinalBars : LicensedCommand
 
             if (idx == optInsideIdx)
             {
-                meta.PlacementSide = 1;
+                meta.PlacementSide = (int)PlacementMode.LeftOrInside;
             }
             else if (idx == optOnIdx)
             {
-                meta.PlacementSide = 0;
+                meta.PlacementSide = (int)PlacementMode.AlongLine;
             }
             else if (idx == optOutsideIdx)
             {
-                meta.PlacementSide = 2;
+                meta.PlacementSide = (int)PlacementMode.RightOrOutside;
             }
         } while (true);
 

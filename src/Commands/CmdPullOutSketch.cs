@@ -132,8 +132,8 @@ namespace RhinoRebar.Commands
             RebarMetadata.SetSketchAssociation(diagram, meta.RebarGroupId, insertionPoint, centerline.GetLength());
 
             // Create layer / group
-            var layerRebarIdx = LayerManager.GetLayerIndex(doc, "rr_Rebar");
-            var layerAnnIdx = LayerManager.GetLayerIndex(doc, "rr_Annotation");
+            var layerRebarIdx = LayerManager.GetLayerIndex(doc, LayerManager.RebarLayer);
+            var layerAnnIdx = LayerManager.GetLayerIndex(doc, LayerManager.TextLayer);
 
             // A single group holds the curve and all of its labels, so they select and move
             // together.
@@ -145,7 +145,7 @@ namespace RhinoRebar.Commands
                 LayerIndex = layerRebarIdx,
                 Name = "PullOut_" + meta.Mark,
                 PlotWeightSource = ObjectPlotWeightSource.PlotWeightFromObject,
-                PlotWeight = 0.25
+                PlotWeight = LayerManager.PullOutPlotWeightMm
             };
             attrCurve.AddToGroup(groupIdx);
             PlaceOnLayout(attrCurve, pageViewportId);
@@ -159,11 +159,11 @@ namespace RhinoRebar.Commands
             // On a layout the text heights are page millimetres; off a layout they come
             // from the dimension style.
             double pageUnitsPerMm = onLayout ? PageUnitsPerMm(doc) : 0.0;
-            double pageSegmentText = 2.5 * pageUnitsPerMm;
-            double pageLabelText = 2.5 * pageUnitsPerMm;
+            double pageSegmentText = AnnotationScales.PaperTextHeightMm * pageUnitsPerMm;
+            double pageLabelText = AnnotationScales.PaperTextHeightMm * pageUnitsPerMm;
             double segTextOffset = onLayout
                 ? pageLabelText
-                : AnnotationScales.PaperToModel(doc, 2.5, AnnotationScales.ScaleOf(style));
+                : AnnotationScales.PaperToModel(doc, AnnotationScales.PaperTextHeightMm, AnnotationScales.ScaleOf(style));
             var segments = diagram.DuplicateSegments();
             if (segments != null && segments.Length > 0)
             {

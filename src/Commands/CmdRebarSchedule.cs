@@ -350,7 +350,7 @@ public class CmdRebarSchedule : LicensedCommand
     private static int DrawScheduleTable(RhinoDoc doc, Point3d topLeft, string titlePartition,
         List<ScheduleRow> rows, double scale, Guid pageViewportId, string scheduleId = null)
     {
-        int layerIndex = LayerManager.GetLayerIndex(doc, "rr_Annotation");
+        int layerIndex = LayerManager.GetLayerIndex(doc, LayerManager.TextLayer);
         int scheduleGroup = doc.Groups.Add();
 
         bool onLayout = pageViewportId != Guid.Empty;
@@ -358,7 +358,7 @@ public class CmdRebarSchedule : LicensedCommand
         double paperToModel = PaperMmToUnits(doc, onLayout) * scale;
         // On a layout the text gets a fixed 2.5 mm paper height; in model space the style's height is used.
         var style = AnnotationScales.GetOrCreateStyle(doc, scale);
-        double fixedTextHeight = onLayout ? 2.5 * paperToModel : 0.0;
+        double fixedTextHeight = onLayout ? AnnotationScales.PaperTextHeightMm * paperToModel : 0.0;
         bool allPartitions = titlePartition == "*";
         double[] widths = ColumnWidthsFor(allPartitions).Select(w => w * paperToModel).ToArray();
         string[] headers = allPartitions ? new[] { "Partition" }.Concat(ColumnHeaders).ToArray() : ColumnHeaders;

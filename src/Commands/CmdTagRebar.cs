@@ -76,7 +76,7 @@ namespace RhinoRebar.Commands
             RebarMetadata.SetTagAssociation(leader, meta.RebarGroupId);
             // Tags always go on the rr_Annotation layer and are named after the mark, e.g.
             // "RebarTag_12".
-            int tagLayer = LayerManager.GetLayerIndex(doc, "rr_Annotation");
+            int tagLayer = LayerManager.GetLayerIndex(doc, LayerManager.TextLayer);
             var attr = new Rhino.DocObjects.ObjectAttributes
             {
                 LayerIndex = tagLayer,

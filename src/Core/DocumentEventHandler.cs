@@ -35,10 +35,10 @@ namespace RhinoRebar.Core
         // User-data keys RhinoRebar objects can carry.
         private static readonly string[] RebarDataKeys =
         {
-            "RhinoRebar_Data",
-            "RhinoRebar_TagData",
-            "RhinoRebar_SketchData",
-            "RhinoRebar_DistData"
+            RebarMetadata.DictionaryKey,
+            RebarMetadata.TagDictionaryKey,
+            RebarMetadata.SketchDictionaryKey,
+            MultiRebarAnnotation.DictionaryKey
         };
 
         public void Register()
@@ -486,7 +486,7 @@ namespace RhinoRebar.Core
         private static bool HasRebarLayers(RhinoDoc doc)
         {
             // FindByFullPath returns the second argument, -1, when no layer has this path.
-            return doc.Layers.FindByFullPath("RhinoRebar", -1) >= 0;
+            return doc.Layers.FindByFullPath(LayerManager.ParentLayer, -1) >= 0;
         }
 
         /// <summary>
@@ -833,7 +833,7 @@ namespace RhinoRebar.Core
                 .Select(m => m.HostCurveId).Distinct().ToList();
             if (orphanHosts.Count > 0)
             {
-                int helperLayer = LayerManager.GetLayerIndex(doc, "rrRebarHelperLines");
+                int helperLayer = LayerManager.GetLayerIndex(doc, LayerManager.HelperLinesLayer);
                 foreach (var hostId in orphanHosts)
                 {
                     var obj = doc.Objects.FindId(hostId);

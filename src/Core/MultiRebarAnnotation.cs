@@ -121,7 +121,7 @@ namespace RhinoRebar.Core
 
             var attr = new ObjectAttributes
             {
-                LayerIndex = LayerManager.GetLayerIndex(doc, "rr_Annotation"),
+                LayerIndex = LayerManager.GetLayerIndex(doc, LayerManager.TextLayer),
                 Name       = "RebarMulti_" + meta.Mark
             };
             return AddParts(doc, meta, layout, layout.Start, layout.End,

@@ -15,7 +15,7 @@ namespace RhinoRebar.Core
         /// <summary>
         /// Any value other than 1 displays as the 135° hook, matching GetHookTypeEnum.
         /// </summary>
-        public static string Display(int hookType) => hookType == 1 ? Labels[1] : Labels[0];
+        public static string Display(int hookType) => hookType == (int)StirrupHookType.Hook90 ? Labels[1] : Labels[0];
     }
 
     public class RebarMetadata
@@ -69,7 +69,7 @@ namespace RhinoRebar.Core
             // Parsing is case-insensitive. An unknown or empty name falls back to Stirrup.
             return Enum.TryParse(ShapeType, true, out RebarShapeType shape) ? shape : RebarShapeType.Stirrup;
         }
-        public StirrupHookType GetHookTypeEnum() => HookType == 1 ? StirrupHookType.Hook90 : StirrupHookType.Hook135;
+        public StirrupHookType GetHookTypeEnum() => HookType == (int)StirrupHookType.Hook90 ? StirrupHookType.Hook90 : StirrupHookType.Hook135;
 
         public double GetHoopHookAngle()
         {

@@ -230,7 +230,7 @@ public static class RebarShapeBuilder
         var axis = axisCurve.DuplicateCurve();
         // The seam is only moved when the hook lies away from the current seam; a parameter at
         // either end of the domain already sits on it.
-        if (!(Math.Abs(t - axisCurve.Domain.Min) < 2.3283064365386963e-10 || Math.Abs(t - axisCurve.Domain.Max) < 2.3283064365386963e-10))
+        if (!(Math.Abs(t - axisCurve.Domain.Min) < RhinoMath.ZeroTolerance || Math.Abs(t - axisCurve.Domain.Max) < RhinoMath.ZeroTolerance))
         {
             if (!axis.ChangeClosedCurveSeam(t))
             {

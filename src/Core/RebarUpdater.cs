@@ -741,7 +741,7 @@ namespace RhinoRebar.Core
                 ? doc.DimStyles.FindId(parts.StyleId) : null;
             // Only styles whose name starts with the ordinal prefix "RhinoRebar 1:" are handed
             // back. Any other captured style yields null, so the diagram picks its own.
-            return s != null && s.Name != null && s.Name.StartsWith("RhinoRebar 1:", StringComparison.Ordinal) ? s : null;
+            return s != null && s.Name != null && s.Name.StartsWith(AnnotationScales.StylePrefix, StringComparison.Ordinal) ? s : null;
         }
 
         /// <summary>Drawing parts of one pull-out sketch: parallel line, scale bar, and leader.</summary>

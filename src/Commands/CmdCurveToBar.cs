@@ -198,8 +198,7 @@ namespace RhinoRebar.Commands
 
                 // Read on every mouse move, so option changes made between Get calls show up on
                 // the next redraw.
-                int usedPlacement = _meta.PlacementSide;
-                RebarShapeResult livePreview = RebarFactory.CreateCurveToBar(_sourceCurve, _meta.Diameter, (PlacementMode)usedPlacement, _meta.Cover, _drawingPlane, _tolerance, _mmToModel, _meta.StartLengthOffset, _meta.EndLengthOffset);
+                RebarShapeResult livePreview = RebarFactory.CreateCurveToBar(_sourceCurve, _meta.Diameter, (PlacementMode)_meta.PlacementSide, _meta.Cover, _drawingPlane, _tolerance, _mmToModel, _meta.StartLengthOffset, _meta.EndLengthOffset);
 
                 // An invalid shape, for example from offsets that shorten the curve too far,
                 // simply draws nothing rather than failing.

@@ -149,7 +149,7 @@ namespace RhinoRebar.Core
             // Keep the inherited length factor but make the text readable as real
             // millimetres: scale from the inherited height.
             double f = style.LengthFactor;
-            double paperTextModel = AnnotationScales.PaperTextHeightMm * RebarUnits.MmToModel(doc);
+            double paperTextModel = PaperTextHeightMm * RebarUnits.MmToModel(doc);
             if (style.TextHeight > 0)
                 style.ScaleLengthValues(paperTextModel / style.TextHeight);
             style.TextHeight = paperTextModel;

@@ -329,8 +329,7 @@ namespace RhinoRebar.Core
             {
                 case Curve c:          doc.Objects.Replace(id, c); break;
                 case Leader l:         doc.Objects.Replace(id, l); break;
-                // LinearDimension is cast to GeometryBase to use the general replace overload.
-                case LinearDimension d: doc.Objects.Replace(id, (GeometryBase)d, true); break;
+                case LinearDimension d: doc.Objects.Replace(id, d, true); break;
                 case TextEntity t:     doc.Objects.Replace(id, t); break;
             }
         }

@@ -163,7 +163,7 @@ namespace RhinoRebar.Commands
                     : $"Click near corner to move stirrup hooks (or choose RePickHost / DistributionLength)");
                 getHook.AcceptNothing(true);
 
-                int optRepick = getHook.AddOption("RePickHost");
+                int optRePickHost = getHook.AddOption("RePickHost");
                 int optCycle = getHook.AddOption("CycleCorner");
                 // -1 marks an option that was not added, so it never matches an OptionIndex.
                 int optDistribution = !meta.IsLinked ? getHook.AddOption("DistributionLength") : -1;
@@ -209,7 +209,7 @@ namespace RhinoRebar.Commands
                             break;
                         }
 
-                        if (getHook.OptionIndex() == optRepick)
+                        if (getHook.OptionIndex() == optRePickHost)
                         {
                             var getObj = new GetObject();
                             getObj.SetCommandPrompt("Select new closed concrete boundary curve");
@@ -282,7 +282,7 @@ namespace RhinoRebar.Commands
                 var getShift = new GetOption();
                 getShift.SetCommandPrompt("Edit longitudinal bars");
                 int optFlip = getShift.AddOption("FlipSide");
-                int optRePick = getShift.AddOption("RePickPoints"); // constrains Pt1/Pt2 onto the host again
+                int optRePickPoints = getShift.AddOption("RePickPoints"); // constrains Pt1/Pt2 onto the host again
 
                 GetResult r = getShift.Get();
                 if (r == GetResult.Option)
@@ -292,7 +292,7 @@ namespace RhinoRebar.Commands
                         // Any side other than left, including centreline, flips to left.
                         meta.PlacementSide = meta.PlacementSide == (int)PlacementMode.LeftOrInside ? (int)PlacementMode.RightOrOutside : (int)PlacementMode.LeftOrInside;
                     }
-                    else if (getShift.OptionIndex() == optRePick
+                    else if (getShift.OptionIndex() == optRePickPoints
                         && RhinoGet.GetPoint("Pick new start point (Pt1)", false, out Point3d p1) == Result.Success
                         && RhinoGet.GetPoint("Pick new end point (Pt2)", false, out Point3d p2) == Result.Success)
                     {

@@ -283,12 +283,12 @@ public class CmdLongitudinalBars : LicensedCommand
         var optCount = new OptionInteger(meta.Quantity, 1, 200);
         var optDia = new OptionInteger(meta.Diameter, 6, 50);
         var optCover = new OptionDouble(meta.Cover, 0, 500);
-        var optLengthC = new OptionDouble(meta.BarLength, 100, 50000);
+        var optCircularLength = new OptionDouble(meta.BarLength, 100, 50000);
 
         gp.AddOptionInteger("Count", ref optCount);
         gp.AddOptionInteger("Diameter", ref optDia);
         gp.AddOptionDouble("Cover", ref optCover);
-        gp.AddOptionDouble("Length", ref optLengthC);
+        gp.AddOptionDouble("Length", ref optCircularLength);
         var optInsideIdx = gp.AddOption("Inside");
         var optOnIdx = gp.AddOption("OnCurve");
         var optOutsideIdx = gp.AddOption("Outside");
@@ -298,7 +298,7 @@ public class CmdLongitudinalBars : LicensedCommand
             optCount.CurrentValue = meta.Quantity;
             optDia.CurrentValue = meta.Diameter;
             optCover.CurrentValue = meta.Cover;
-            optLengthC.CurrentValue = meta.BarLength;
+            optCircularLength.CurrentValue = meta.BarLength;
         };
 
         GetResult res;
@@ -314,7 +314,7 @@ public class CmdLongitudinalBars : LicensedCommand
             meta.Quantity = optCount.CurrentValue;
             meta.Diameter = optDia.CurrentValue;
             meta.Cover = optCover.CurrentValue;
-            meta.BarLength = optLengthC.CurrentValue;
+            meta.BarLength = optCircularLength.CurrentValue;
 
             if (idx == optInsideIdx)
             {

@@ -396,14 +396,14 @@ public class CmdRebarSchedule : LicensedCommand
         DrawingSpace.Keep(doc, doc.Objects.AddCurve(new LineCurve(topLeft, new Point3d(topLeft.X, topLeft.Y - totalH, topLeft.Z)), attr), attr);
         DrawingSpace.Keep(doc, doc.Objects.AddCurve(new LineCurve(new Point3d(topLeft.X + totalW, topLeft.Y, topLeft.Z), new Point3d(topLeft.X + totalW, topLeft.Y - totalH, topLeft.Z)), attr), attr);
 
-        double cx = topLeft.X;
+        double dividerX = topLeft.X;
         // Inner column dividers start one row down and stop above the footer, leaving the title
         // and total as single cells spanning the full width.
         for (int i = 0; i < widths.Length - 1; i++)
         {
-            cx += widths[i];
-            var line = new LineCurve(new Point3d(cx, topLeft.Y - rH, topLeft.Z),
-                                     new Point3d(cx, topLeft.Y - (rows.Count + 2) * rH, topLeft.Z));
+            dividerX += widths[i];
+            var line = new LineCurve(new Point3d(dividerX, topLeft.Y - rH, topLeft.Z),
+                                     new Point3d(dividerX, topLeft.Y - (rows.Count + 2) * rH, topLeft.Z));
             DrawingSpace.Keep(doc, doc.Objects.AddCurve(line, attr), attr);
         }
 
@@ -447,8 +447,8 @@ public class CmdRebarSchedule : LicensedCommand
         }
 
         // Footer
-        double fy = topLeft.Y - rH * (rows.Count + 2.5);
-        AddCellText(doc, attr, new Point3d(topLeft.X + totalW * 0.5, fy, topLeft.Z),
+        double footerY = topLeft.Y - rH * (rows.Count + 2.5);
+        AddCellText(doc, attr, new Point3d(topLeft.X + totalW * 0.5, footerY, topLeft.Z),
             $"TOTAL STEEL MASS: {accMass:0.0} kg", style, fixedTextHeight, 1.05);
 
         return scheduleGroup;

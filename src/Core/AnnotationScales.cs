@@ -13,7 +13,7 @@ namespace RhinoRebar.Core
     /// bound to a Rhino dimension style named "RhinoRebar 1:N" (for example 1:20) and drawn
     /// with dimension scaling: positioned and sized as on an N-times smaller paper, so it
     /// reads correctly in a 1:N viewport at that scale.
-    /// The current scale is a small document property, changed with rrAnnotationScale.
+    /// The current scale is a small document property, changed with rrSetScale.
     /// Styles ensure model-space annotation scaling is turned on when created or adjusted.
     /// </summary>
     public static class AnnotationScales

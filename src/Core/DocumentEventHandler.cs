@@ -678,9 +678,9 @@ namespace RhinoRebar.Core
             // other object, so the pieces keep their rebar data. Those are
             // counted too.
             int annotationShards = 0;
-            // Sketch pieces are keyed by bar group and offset origin, so one sketch counts once
+            // Sketch pieces are keyed by bar group and insertion point, so one sketch counts once
             // however many of its pieces were exploded.
-            var sketchKeys = new HashSet<(Guid barGroupId, Point3d offsetOrigin)>();
+            var sketchKeys = new HashSet<(Guid barGroupId, Point3d insertionPoint)>();
             var multiRebarIds = new HashSet<Guid>();
             foreach (var obj in deleted.Values)
             {
@@ -689,7 +689,7 @@ namespace RhinoRebar.Core
                 // counted once per key; for example 2 tag pieces, 3 pieces of one sketch and 1
                 // annotation give 2 + 1 + 1 = 4.
                 if (RebarMetadata.TryGetTagAssociation(geom, out _)) annotationShards++;
-                else if (RebarMetadata.TryGetSketchAssociation(geom, out var gId, out var offOrigin)) sketchKeys.Add((gId, offOrigin));
+                else if (RebarMetadata.TryGetSketchAssociation(geom, out var barGroupId, out var insertionPoint)) sketchKeys.Add((barGroupId, insertionPoint));
                 else if (MultiRebarAnnotation.TryGetAnnotationId(geom, out var annotationId)) multiRebarIds.Add(annotationId);
             }
             annotationShards += sketchKeys.Count + multiRebarIds.Count;
@@ -858,10 +858,10 @@ namespace RhinoRebar.Core
             foreach (var obj in doc.Objects.GetObjectList(settings))
             {
                 var geom = obj.Geometry;
-                // Sketch parts are matched by the same (group, offset origin) key collected in
+                // Sketch parts are matched by the same (group, insertion point) key collected in
                 // ConfirmExplodedBars.
-                if ((RebarMetadata.TryGetSketchAssociation(geom, out var aGId, out var aOffOrigin) && sketchKeys.Contains((aGId, aOffOrigin)))
-                    || (MultiRebarAnnotation.TryGetAnnotationId(geom, out var aId) && multiRebarIds.Contains(aId)))
+                if ((RebarMetadata.TryGetSketchAssociation(geom, out var barGroupId, out var insertionPoint) && sketchKeys.Contains((barGroupId, insertionPoint)))
+                    || (MultiRebarAnnotation.TryGetAnnotationId(geom, out var annotationId) && multiRebarIds.Contains(annotationId)))
                 {
                     toStrip.Add(obj.Id);
                 }
@@ -899,8 +899,8 @@ namespace RhinoRebar.Core
         private static void GuardEditedBars(RhinoDoc doc, Dictionary<Guid, GeometryBase> editedBars, HashSet<Guid> modifiedIds)
         {
             double tol = doc.ModelAbsoluteTolerance;
-            var manualDepth = new List<string>();
-            var slabOnly = new List<string>();
+            var freeBarMarks = new List<string>();
+            var stirrupMarks = new List<string>();
 
             uint undoRecord = 0;
             try
@@ -975,7 +975,7 @@ namespace RhinoRebar.Core
                     });
                     // Free bars are sent to the base-curve message and the other guarded shapes to
                     // the stirrup message.
-                    if (!followHost) (isFreeBar ? manualDepth : slabOnly).Add("[" + meta.Mark + "]");
+                    if (!followHost) (isFreeBar ? freeBarMarks : stirrupMarks).Add("[" + meta.Mark + "]");
                 }
             }
             finally
@@ -985,18 +985,18 @@ namespace RhinoRebar.Core
             // The redraw is done only when something was changed.
             if (undoRecord > 0) doc.Views.Redraw();
 
-            if (manualDepth.Count > 0)
+            if (freeBarMarks.Count > 0)
             {
                 Dialogs.ShowMessage(
-                    $"You are trying to modify the geometry of rebar {string.Join(", ", manualDepth.Distinct())} directly. The change was undone.\n\n" +
+                    $"You are trying to modify the geometry of rebar {string.Join(", ", freeBarMarks.Distinct())} directly. The change was undone.\n\n" +
                     "To change its shape, modify its base curve (rebar helper line) on the rrRebarHelperLines layer. " +
                     "Turn on \"Show base curves\" in the RhinoRebar panel to see it.",
                     "RhinoRebar: edit the base curve", ShowMessageButton.OK, ShowMessageIcon.Warning);
             }
-            if (slabOnly.Count > 0)
+            if (stirrupMarks.Count > 0)
             {
                 Dialogs.ShowMessage(
-                    $"You are trying to modify the geometry of stirrup {string.Join(", ", slabOnly.Distinct())} directly. The change was undone.\n\n" +
+                    $"You are trying to modify the geometry of stirrup {string.Join(", ", stirrupMarks.Distinct())} directly. The change was undone.\n\n" +
                     "A stirrup follows its concrete section: to change its shape or position, modify the concrete outline " +
                     "(or move the stirrup together with it). Cover, diameter and hooks are changed in the RhinoRebar panel or with rrEdit.",
                     "RhinoRebar: edit the concrete section", ShowMessageButton.OK, ShowMessageIcon.Warning);

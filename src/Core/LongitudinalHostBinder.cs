@@ -66,8 +66,8 @@ namespace RhinoRebar.Core
                     continue;
                 // The distance is measured again from the closest parameter; without a hit it
                 // falls back to the domain start, which fails the check below.
-                double e1 = pt1.DistanceTo(crv.PointAt(crv.ClosestPoint(pt1, out double _u1, tol) ? _u1 : crv.Domain.Min));
-                double e2 = pt2.DistanceTo(crv.PointAt(crv.ClosestPoint(pt2, out double _u2, tol) ? _u2 : crv.Domain.Min));
+                double e1 = pt1.DistanceTo(crv.PointAt(crv.ClosestPoint(pt1, out double closest1, tol) ? closest1 : crv.Domain.Min));
+                double e2 = pt2.DistanceTo(crv.PointAt(crv.ClosestPoint(pt2, out double closest2, tol) ? closest2 : crv.Domain.Min));
                 if (e1 > tol || e2 > tol) continue;
 
                 var segments = crv.DuplicateSegments();
@@ -115,14 +115,14 @@ namespace RhinoRebar.Core
                 if (e1 + e2 >= bestScore) continue;
                 // Normalize so the stored parameters are interpreted against domain [0,1].
                 var wrapped = DuplicateWithNormalizedDomain(crv);
-                if (!wrapped.ClosestPoint(pt1, out double _startBest) ||
-                    !wrapped.ClosestPoint(pt2, out double _endBest))
+                if (!wrapped.ClosestPoint(pt1, out double wholeCurveStart) ||
+                    !wrapped.ClosestPoint(pt2, out double wholeCurveEnd))
                     continue;
                 bestScore = e1 + e2;
                 bestObj = rhObj;
                 bestSegmentIndex = -1;
-                bestStart = Math.Clamp(_startBest, 0.0, 1.0);
-                bestEnd = Math.Clamp(_endBest, 0.0, 1.0);
+                bestStart = Math.Clamp(wholeCurveStart, 0.0, 1.0);
+                bestEnd = Math.Clamp(wholeCurveEnd, 0.0, 1.0);
             }
 
             if (bestObj != null)

@@ -579,11 +579,11 @@ namespace RhinoRebar.Core
 
             // The ends: dragging one away from where it was drawn releases it from
             // the bars.
-            var aStart = parts.Data?.GetPoint3d("DrawnStart", Point3d.Unset) ?? Point3d.Unset;
-            var aEnd   = parts.Data?.GetPoint3d("DrawnEnd",   Point3d.Unset) ?? Point3d.Unset;
+            var storedStart = parts.Data?.GetPoint3d("DrawnStart", Point3d.Unset) ?? Point3d.Unset;
+            var storedEnd   = parts.Data?.GetPoint3d("DrawnEnd",   Point3d.Unset) ?? Point3d.Unset;
             // Parts written without DrawnStart or DrawnEnd are always redrawn, and one not drawn
             // from the bars keeps its anchors or is anchored at its current ends.
-            if (!aStart.IsValid || !aEnd.IsValid)
+            if (!storedStart.IsValid || !storedEnd.IsValid)
             {
                 // Without stored ends, an annotation not drawn from the bars is
                 // anchored where its ends stand.
@@ -597,8 +597,8 @@ namespace RhinoRebar.Core
                 return true;
             }
 
-            var dragStart = layout.Start - aStart;
-            var dragEnd   = layout.End   - aEnd;
+            var dragStart = layout.Start - storedStart;
+            var dragEnd   = layout.End   - storedEnd;
             bool startMoved = dragStart.Length > tol;
             bool endMoved   = dragEnd.Length > tol;
             if (!startMoved && !endMoved) return changed;

@@ -260,8 +260,8 @@ namespace RhinoRebar.Core
                 ObjectTypeFilter = Rhino.DocObjects.ObjectType.Curve
             };
 
-            Guid fallback = Guid.Empty;
-            bool fallbackIsAdded = false;
+            Guid best = Guid.Empty;
+            bool bestIsAdded = false;
             foreach (var obj in doc.Objects.GetObjectList(settings))
             {
                 if (obj.Id == oldHost.Id) continue;
@@ -272,14 +272,14 @@ namespace RhinoRebar.Core
                 bool isAdded = addedSet.Contains(obj.Id);
                 // The first match is taken, but a curve added in this batch replaces an earlier
                 // match that was not added.
-                if (fallback == Guid.Empty || (isAdded && !fallbackIsAdded))
+                if (best == Guid.Empty || (isAdded && !bestIsAdded))
                 {
-                    fallback = obj.Id;
-                    fallbackIsAdded = isAdded;
+                    best = obj.Id;
+                    bestIsAdded = isAdded;
                 }
             }
 
-            return fallback;
+            return best;
         }
 
         private static void RelinkAnnotation(RhinoDoc doc, RhinoObject obj,
@@ -300,15 +300,15 @@ namespace RhinoRebar.Core
             }
 
             if (RebarMetadata.TryGetSketchAssociation(geom,
-                    out var sketchGroupId, out var auxPointRef)
+                    out var sketchGroupId, out var insertionPoint)
                 && newGroupIds.TryGetValue(sketchGroupId, out var newSketchGroupId))
             {
                 // The auxiliary point moves by the same offset as its bar group.
-                if (auxPointRef.IsValid && deltas.TryGetValue(sketchGroupId, out var delta))
-                    auxPointRef = auxPointRef + delta;
+                if (insertionPoint.IsValid && deltas.TryGetValue(sketchGroupId, out var delta))
+                    insertionPoint = insertionPoint + delta;
 
                 var clone = geom.Duplicate();
-                RebarMetadata.SetSketchAssociation(clone, newSketchGroupId, auxPointRef, RebarMetadata.GetSketchBarLength(geom));
+                RebarMetadata.SetSketchAssociation(clone, newSketchGroupId, insertionPoint, RebarMetadata.GetSketchBarLength(geom));
                 ReplaceGeometry(doc, obj.Id, clone);
                 return;
             }

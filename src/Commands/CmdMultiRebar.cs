@@ -86,11 +86,11 @@ namespace RhinoRebar.Commands
 
             // The style is created if absent, at the current annotation scale.
             double modelPerPaper = AnnotationScales.GetCurrentScale(doc);
-            Rhino.DocObjects.DimensionStyle style =
+            DimensionStyle style =
                 AnnotationScales.GetOrCreateMultiRebarStyle(doc, modelPerPaper);
             // Both references hold the same style object; the second is passed as the nullable
             // argument of Add.
-            Rhino.DocObjects.DimensionStyle? nativeStyle = style;
+            DimensionStyle? nativeStyle = style;
             if (style == null)
             {
                 RhinoApp.WriteLine("RhinoRebar: the multi-rebar annotation style could not be created.");

@@ -28,8 +28,8 @@ namespace RhinoRebar.Commands
                 return go.CommandResult();
             }
 
-            Rhino.DocObjects.ObjRef objRef = go.Object(0);
-            Rhino.DocObjects.RhinoObject obj = objRef.Object();
+            ObjRef objRef = go.Object(0);
+            RhinoObject obj = objRef.Object();
             if (!RebarMetadata.TryReadFrom(obj, out RebarMetadata meta))
             {
                 RhinoApp.WriteLine("Selected curve does not have RhinoRebar metadata.");
@@ -77,7 +77,7 @@ namespace RhinoRebar.Commands
             // Tags always go on the rr_Annotation layer and are named after the mark, e.g.
             // "RebarTag_12".
             int tagLayer = LayerManager.GetLayerIndex(doc, LayerManager.TextLayer);
-            var attr = new Rhino.DocObjects.ObjectAttributes
+            var attr = new ObjectAttributes
             {
                 LayerIndex = tagLayer,
                 Name = "RebarTag_" + meta.Mark

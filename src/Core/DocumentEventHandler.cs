@@ -61,8 +61,8 @@ namespace RhinoRebar.Core
 
             // Track Rhino's built-in Explode command so its children are never
             // mistaken for independent objects (see the handlers below).
-            Rhino.Commands.Command.BeginCommand += OnBeginCommand;
-            Rhino.Commands.Command.EndCommand += OnEndCommand;
+            Command.BeginCommand += OnBeginCommand;
+            Command.EndCommand += OnEndCommand;
 
             _isRegistered = true;
         }
@@ -85,18 +85,18 @@ namespace RhinoRebar.Core
             RhinoDoc.NewDocument -= OnDocumentSwitched;
             RhinoDoc.ActiveDocumentChanged -= OnDocumentSwitched;
 
-            Rhino.Commands.Command.BeginCommand -= OnBeginCommand;
-            Rhino.Commands.Command.EndCommand -= OnEndCommand;
+            Command.BeginCommand -= OnBeginCommand;
+            Command.EndCommand -= OnEndCommand;
 
             _isRegistered = false;
         }
 
-        private void OnSelectObjects(object sender, Rhino.DocObjects.RhinoObjectSelectionEventArgs e)
+        private void OnSelectObjects(object sender, RhinoObjectSelectionEventArgs e)
         {
             SelectionChanged?.Invoke(e.Document);
         }
 
-        private void OnDeselectObjects(object sender, Rhino.DocObjects.RhinoObjectSelectionEventArgs e)
+        private void OnDeselectObjects(object sender, RhinoObjectSelectionEventArgs e)
         {
             SelectionChanged?.Invoke(e.Document);
         }
@@ -139,7 +139,7 @@ namespace RhinoRebar.Core
             _explodeRunning = false;
             // An explode only needs a decision when the command succeeded and both deleted
             // originals and added pieces were seen; a cancelled or no-op Explode is dropped.
-            _explodePending = e.CommandResult == Rhino.Commands.Result.Success
+            _explodePending = e.CommandResult == Result.Success
                               && _explodeDeleted.Count > 0 && _explodeAdded.Count > 0;
             if (!_explodePending)
             {

@@ -223,26 +223,26 @@ namespace RhinoRebar.Core
 
         private static string FullPath(string sublayerName)
         {
-            return ParentLayer + Rhino.DocObjects.ModelComponent.NamePathSeparator + sublayerName;
+            return ParentLayer + ModelComponent.NamePathSeparator + sublayerName;
         }
 
         /// <summary>
         /// Searches/creates the parent layer.
         /// </summary>
-        private static Rhino.DocObjects.Layer GetOrCreateParent(RhinoDoc doc)
+        private static Layer GetOrCreateParent(RhinoDoc doc)
         {
             // Only a top-level layer with exactly this path is reused as parent.
             int index = doc.Layers.FindByFullPath(ParentLayer, -1);
             if (index < 0 || doc.Layers[index].IsDeleted)
             {
-                index = doc.Layers.Add(new Rhino.DocObjects.Layer { Name = ParentLayer });
+                index = doc.Layers.Add(new Layer { Name = ParentLayer });
             }
             // A failed add gives a negative index; null then stops EnsureLayers from creating
             // sublayers.
             return index >= 0 ? doc.Layers[index] : null;
         }
 
-        private static int GetOrCreateSublayer(RhinoDoc doc, Rhino.DocObjects.Layer parent, LayerSpec spec)
+        private static int GetOrCreateSublayer(RhinoDoc doc, Layer parent, LayerSpec spec)
         {
             int index = doc.Layers.FindByFullPath(FullPath(spec.Name), -1);
             // An existing layer is returned as is; its colours and weights are left to
@@ -270,7 +270,7 @@ namespace RhinoRebar.Core
 
             // Only new layers get the display colour; adopted layers keep their own and receive
             // plot settings later.
-            var layer = new Rhino.DocObjects.Layer { Name = spec.Name, ParentLayerId = parent.Id, Color = spec.Color, PlotColor = spec.PlotColor, PlotWeight = spec.PlotWeightMm };
+            var layer = new Layer { Name = spec.Name, ParentLayerId = parent.Id, Color = spec.Color, PlotColor = spec.PlotColor, PlotWeight = spec.PlotWeightMm };
             return doc.Layers.Add(layer);
         }
 

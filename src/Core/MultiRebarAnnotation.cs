@@ -788,7 +788,7 @@ namespace RhinoRebar.Core
                     anchor.RebarGroupId = meta.RebarGroupId;
                     // The bar's position in its group is stored so it can be found again when its
                     // object id changes; a missing object gives 0.
-                    anchor.Index = System.Math.Max(0,
+                    anchor.Index = Math.Max(0,
                         RebarUpdater.FindObjectsByRebarGroupId(doc, meta.RebarGroupId)
                             .FindIndex(o => o.Id == obj.Id));
                 }
@@ -856,9 +856,9 @@ namespace RhinoRebar.Core
                 return spans;
             }
 
-            internal Rhino.Collections.ArchivableDictionary ToDictionary()
+            internal ArchivableDictionary ToDictionary()
             {
-                var data = new Rhino.Collections.ArchivableDictionary();
+                var data = new ArchivableDictionary();
                 data.Set("ObjectId", ObjectId);
                 data.Set("RebarGroupId", RebarGroupId);
                 data.Set("Index", Index);
@@ -869,7 +869,7 @@ namespace RhinoRebar.Core
             }
 
             internal static Anchor? FromDictionary(
-                Rhino.Collections.ArchivableDictionary? data, string key)
+                ArchivableDictionary? data, string key)
             {
                 if (data == null || !data.TryGetDictionary(key, out var d) || d == null) return null;
                 var anchor = new Anchor

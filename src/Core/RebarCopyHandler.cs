@@ -257,7 +257,7 @@ namespace RhinoRebar.Core
             var settings = new ObjectEnumeratorSettings
             {
                 NormalObjects = true, LockedObjects = true, HiddenObjects = true,
-                ObjectTypeFilter = Rhino.DocObjects.ObjectType.Curve
+                ObjectTypeFilter = ObjectType.Curve
             };
 
             Guid best = Guid.Empty;

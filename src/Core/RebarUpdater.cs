@@ -657,7 +657,7 @@ namespace RhinoRebar.Core
         public static int RedrawPullOutSketches(
             RhinoDoc doc,
             IEnumerable<RhinoObject> sketchObjects,
-            Rhino.DocObjects.DimensionStyle style)
+            DimensionStyle style)
         {
             // Sketches are keyed by host id plus insert point. Several sketches of one host at
             // different insert points therefore redraw as separate diagrams, and duplicates in the
@@ -735,9 +735,9 @@ namespace RhinoRebar.Core
         /// The Detail Guide row writes that copy back from the SKETCH's style, so
         /// the captured id has to age out once the page drawing takes over.
         /// </summary>
-        private static Rhino.DocObjects.DimensionStyle SketchStyle(RhinoDoc doc, PullOutSketchParts parts)
+        private static DimensionStyle SketchStyle(RhinoDoc doc, PullOutSketchParts parts)
         {
-            Rhino.DocObjects.DimensionStyle s = parts.StyleId != Guid.Empty
+            DimensionStyle s = parts.StyleId != Guid.Empty
                 ? doc.DimStyles.FindId(parts.StyleId) : null;
             // Only styles whose name starts with the ordinal prefix "RhinoRebar 1:" are handed
             // back. Any other captured style yields null, so the diagram picks its own.

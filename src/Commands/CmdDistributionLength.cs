@@ -23,8 +23,7 @@ namespace RhinoRebar.Commands
             go.SubObjectSelect = false;
             if (go.Get() != GetResult.Object) return go.CommandResult();
 
-            RebarMetadata meta;
-            if (!RebarMetadata.TryReadFrom(go.Object(0).Object(), out meta))
+            if (!RebarMetadata.TryReadFrom(go.Object(0).Object(), out RebarMetadata meta))
             {
                 RhinoApp.WriteLine("Selected curve does not have RhinoRebar metadata.");
                 return Result.Failure;

@@ -47,7 +47,7 @@ namespace RhinoRebar.Commands
                 }
                 else
                 {
-                    double angle = RebarFactory.ComputeHookAngle(_hostCurve, e.CurrentPoint, _tolerance, 1.0);
+                    double angle = RebarFactory.ComputeHookAngle(_hostCurve, e.CurrentPoint, _tolerance, RebarFactory.HookAngleStep);
                     preview = RebarFactory.CreateCircularStirrup(_hostCurve, _meta.Cover, _meta.Diameter, angle, _tolerance, _mmToModel);
                 }
 
@@ -89,7 +89,7 @@ namespace RhinoRebar.Commands
 
                 if (go.OptionIndex() == optPartition)
                 {
-                    string picked = PartitionPrompt.Ask(doc, "New partition", partition, out Result askResult);
+                    string picked = PartitionPrompt.Ask(doc, "New partition", partition, out _);
                     // A cancelled partition prompt returns to the option menu instead of ending
                     // the edit.
                     if (picked == null)
@@ -134,12 +134,10 @@ namespace RhinoRebar.Commands
                 return EditSchedule(doc, scheduleKey, CmdRebarSchedule.StoredPartition(picked));
 
             // A multi-rebar annotation is selected: edit its ends.
-            Guid annotationId;
-            if (MultiRebarAnnotation.TryGetAnnotationId(picked.Geometry, out annotationId))
+            if (MultiRebarAnnotation.TryGetAnnotationId(picked.Geometry, out _))
                 return CmdMultiRebar.EditEnds(doc, picked);
 
-            RebarMetadata meta;
-            if (!RebarMetadata.TryReadFrom(picked, out meta))
+            if (!RebarMetadata.TryReadFrom(picked, out RebarMetadata meta))
             {
                 RhinoApp.WriteLine("Selected curve does not contain RhinoRebar_Data metadata.");
                 return Result.Failure;

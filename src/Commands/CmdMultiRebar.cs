@@ -88,9 +88,6 @@ namespace RhinoRebar.Commands
             double modelPerPaper = AnnotationScales.GetCurrentScale(doc);
             DimensionStyle style =
                 AnnotationScales.GetOrCreateMultiRebarStyle(doc, modelPerPaper);
-            // Both references hold the same style object; the second is passed as the nullable
-            // argument of Add.
-            DimensionStyle? nativeStyle = style;
             if (style == null)
             {
                 RhinoApp.WriteLine("RhinoRebar: the multi-rebar annotation style could not be created.");
@@ -160,7 +157,7 @@ namespace RhinoRebar.Commands
             bool added;
             try
             {
-                added = MultiRebarAnnotation.Add(doc, linked, layout, style, nativeStyle);
+                added = MultiRebarAnnotation.Add(doc, linked, layout, style, style);
             }
             finally
             {

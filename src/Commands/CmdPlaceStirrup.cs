@@ -132,7 +132,7 @@ namespace RhinoRebar.Commands
 
                 // The conduit keeps the chosen stirrup visible while quantity is asked and is
                 // disposed before baking.
-                using (var sc = new ShapePreviewConduit(MakeShape, PreviewColor))
+                using (new ShapePreviewConduit(MakeShape, PreviewColor))
                 {
                     doc.Views.Redraw();
                     // Cancelling the quantity prompt ends the command with nothing baked.
@@ -228,7 +228,7 @@ namespace RhinoRebar.Commands
             if (circular)
             {
                 meta.HookAngle = RebarFactory.ComputeHookAngle(boundary, pick, tolerance,
-                    exact ? 0.0 : 1.0);
+                    exact ? 0.0 : RebarFactory.HookAngleStep);
                 // The corner index is reset to 0 for circles, since they have no corners.
                 meta.HookCornerIndex = 0;
             }

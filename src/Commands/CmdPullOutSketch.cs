@@ -19,7 +19,7 @@ namespace RhinoRebar.Commands
             // 1. Select RebarCurve
             var go = new GetObject();
             go.SetCommandPrompt("Select rebar to generate pull-out bending sketch");
-            go.GeometryFilter = Rhino.DocObjects.ObjectType.Curve;
+            go.GeometryFilter = ObjectType.Curve;
             go.SubObjectSelect = false;
 
             if (go.Get() != GetResult.Object)
@@ -190,7 +190,7 @@ namespace RhinoRebar.Commands
                         $"{segmentMm:0}",
                         textPlane,
                         style,
-                        Rhino.Geometry.TextJustification.MiddleCenter,
+                        TextJustification.MiddleCenter,
                         0.8);
 
                     if (segText != null)
@@ -237,7 +237,7 @@ namespace RhinoRebar.Commands
                 $"[{meta.Mark}] Ø{meta.Diameter} L={totalLenModel:0}",
                 labelPlane,
                 style,
-                Rhino.Geometry.TextJustification.TopCenter,
+                TextJustification.TopCenter,
                 1.0);
 
             if (totalText != null)

@@ -21,7 +21,7 @@ namespace RhinoRebar.Commands
             var go = new GetObject();
             go.SetCommandPrompt("Select rebar curve to tag");
             // Only curves can be picked, but they are only accepted if they carry rebar metadata.
-            go.GeometryFilter = Rhino.DocObjects.ObjectType.Curve;
+            go.GeometryFilter = ObjectType.Curve;
             go.SubObjectSelect = false;
             if (go.Get() != GetResult.Object)
             {

@@ -44,28 +44,28 @@ public class CmdLinkRebar : LicensedCommand
             return Result.Failure;
         }
 
-        var ga = new GetObject();
-        ga.SetCommandPrompt($"Select the other drawings of bar [{master.Mark}] (section or view)");
-        ga.GeometryFilter = ObjectType.Curve;
-        ga.SubObjectSelect = false;
+        var getDrawings = new GetObject();
+        getDrawings.SetCommandPrompt($"Select the other drawings of bar [{master.Mark}] (section or view)");
+        getDrawings.GeometryFilter = ObjectType.Curve;
+        getDrawings.SubObjectSelect = false;
         // Allow window-selecting whole contents; only valid drawings remain selectable.
-        ga.GroupSelect = true;
-        ga.EnablePreSelect(false, true);
-        ga.DeselectAllBeforePostSelect = false;
+        getDrawings.GroupSelect = true;
+        getDrawings.EnablePreSelect(false, true);
+        getDrawings.DeselectAllBeforePostSelect = false;
         var masterGroupId = master.RebarGroupId;
         // Drawings already in the master's group are left out, so a bar can never be linked to
         // itself or picked twice into the same link.
-        ga.SetCustomGeometryFilter((obj, geom, ci) =>
+        getDrawings.SetCustomGeometryFilter((obj, geom, ci) =>
             RebarMetadata.TryReadFrom(obj, out var m) && m.RebarGroupId != masterGroupId);
         // GetMultiple(1, 0) takes at least one object with no upper limit.
-        if (ga.GetMultiple(1, 0) != GetResult.Object)
+        if (getDrawings.GetMultiple(1, 0) != GetResult.Object)
         {
-            return ga.CommandResult();
+            return getDrawings.CommandResult();
         }
 
         // One link per bar: drawings of the same bar are linked to each other already.
         var byGroup = new Dictionary<Guid, RebarMetadata>();
-        foreach (var oref in ga.Objects())
+        foreach (var oref in getDrawings.Objects())
         {
             // Several selected drawings from one group collapse to the first one seen, so Link
             // runs once per group.
@@ -167,11 +167,11 @@ public class CmdLinkRebar : LicensedCommand
         var undo = doc.BeginUndoRecord("Unlink RhinoRebar Drawings");
         try
         {
-            foreach (var any in byGroup.Values)
+            foreach (var linkedBar in byGroup.Values)
             {
-                if (RebarLinks.Unlink(doc, any))
+                if (RebarLinks.Unlink(doc, linkedBar))
                 {
-                    names.Add($"[{any.Mark}]");
+                    names.Add($"[{linkedBar.Mark}]");
                 }
             }
         }
